@@ -397,7 +397,7 @@ internal partial class Isla : Window
         arrastrandoArchivo = true;
         // Dragging a file in opens the panel and switches to the tray tab.
         if (!abierta) { abierta = true; if (alerta != null && alerta.Pasajera) alerta = null; }
-        if (pestana != 2) Pestana(2);
+        if (pestana != 3) Pestana(3);
         MarcarZona(true);
         Metas();
     }
@@ -646,6 +646,25 @@ internal partial class Isla : Window
             }
         }
         Metas();
+    }
+
+    // Tocar el aviso de un mensaje: la ventana que lo mandó abre esa pestaña y pasa al frente.
+    void AbrirMensaje(IntPtr desde, object pestana, object noti)
+    {
+        Puente.Mandar(miVentana, desde, new Dictionary<string, object> { { "t", "abrir-mensaje" }, { "pestana", pestana }, { "noti", noti } });
+        SetForegroundWindow(desde);
+    }
+
+    // Tocar «Descarga lista»: la ventana que bajó el archivo lo muestra y pasa al frente.
+    void AbrirDescarga(IntPtr desde, string id)
+    {
+        Puente.Mandar(miVentana, desde, new Dictionary<string, object> { { "t", "abrir-descarga" }, { "id", id } });
+        SetForegroundWindow(desde);
+    }
+
+    void AbrirEnlace(string url)
+    {
+        Puente.Abrir(miVentana, url);
     }
 
     void AlCopiarEnlace(string t)

@@ -387,7 +387,7 @@ namespace CytaVo.Isla {
         if (modoFotos) { hojas[i].BeginAnimation(OpacityProperty, null); hojas[i].Opacity = primera ? 1 : 0; }
         else hojas[i].BeginAnimation(OpacityProperty, desvanece);
       }
-      if (n == 1 && !modoFotos) calendario.Revisar(false);
+      if (n == 2 && !modoFotos) calendario.Revisar(false);
       if (capaBuscar != null) Metas();
     }
 

@@ -459,7 +459,7 @@ namespace CytaVo.Isla
                                              System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "letras", "Inter-LICENSE.txt") })
                     if (System.IO.File.Exists(c)) bandeja.Add(c);
                 PintarBandeja();
-                Pestana(2);
+                Pestana(3);
             }, 2.0);
 
             Foto(dir, "14-bandeja-vacia", () => { bandeja.Clear(); PintarBandeja(); MarcarZona(true); }, 2.0);
@@ -490,7 +490,7 @@ namespace CytaVo.Isla
                 recortes.Add(new Recorte { Texto = "https://empresa.example", Hora = DateTime.Now.AddMinutes(-2) });
                 recortes.Add(new Recorte { Texto = "Reunión con la alcaldía el viernes a las 10:00", Hora = DateTime.Now.AddMinutes(-15) });
                 recortes.Add(new Recorte { Texto = "Texto de prueba copiado", Hora = DateTime.Now });
-                PintarCopiado(); Pestana(3);
+                PintarCopiado(); Pestana(4);
             }, 2.0);
 
             Foto(dir, "18-camara", () => { Pestana(5); }, 2.0);

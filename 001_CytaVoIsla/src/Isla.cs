@@ -64,8 +64,12 @@ partial class Isla : Window
     private bool rapidoEsDerecho = false;
 
     private readonly Resorte hojaX = new Resorte(8, 0.62);
-    private readonly System.Windows.Media.TranslateTransform[] hojaMov;
-    private readonly System.Windows.Media.Effects.BlurEffect hojaBlur;
+    private readonly System.Windows.Media.TranslateTransform[] hojaMov =
+    {
+        new TranslateTransform(), new TranslateTransform(), new TranslateTransform(),
+        new TranslateTransform(), new TranslateTransform(), new TranslateTransform()
+    };
+    private readonly System.Windows.Media.Effects.BlurEffect hojaBlur = new BlurEffect();
 
     private System.Windows.Controls.Image? logo;
     private readonly Resorte fLogo = new Resorte(7, 0.52);
@@ -109,14 +113,14 @@ partial class Isla : Window
     private readonly bool modoFotos;
 
     private int pestana = 0;
-    private readonly Musica musica;
-    private readonly Volumen volumen;
-    private readonly Brillo brillo;
-    private readonly Avisos avisos;
-    private readonly Temporizador temporizador;
-    private readonly Calendario calendario;
-    private readonly Buscador buscador;
-    private readonly Correo correo;
+    private readonly Musica musica = new Musica();
+    private readonly Volumen volumen = new Volumen();
+    private readonly Brillo brillo = new Brillo();
+    private readonly Avisos avisos = new Avisos();
+    private readonly Temporizador temporizador = new Temporizador();
+    private readonly Calendario calendario = new Calendario();
+    private readonly Buscador buscador = new Buscador();
+    private readonly Correo correo = new Correo();
     private Bateria bateria;
     private EstadoMusica estado = EstadoMusica.Reposo;
     private DateTime ultimaVezSonando = DateTime.MinValue;
@@ -131,7 +135,8 @@ partial class Isla : Window
     private int vueltas = 0;
     private double ultimoCuadro = 0;
     private bool soloBarras = false;
-    private readonly Rectangle velo;
+    // Cubre toda la ventana sin quitarle los clics a nadie; ArmarNavegador le pone el degradado.
+    private readonly Rectangle velo = new Rectangle { Width = VAncho, Height = VAlto, IsHitTestVisible = false };
     private Capa capaTimer, capaCancion, capaHud, capaCarga, capaAviso, capaEvento, capaTiempo, capaAbierta, capaBuscar;
     private System.Media.SoundPlayer? alarma;
 
@@ -168,15 +173,17 @@ partial class Isla : Window
     private readonly List<Resorte> todos = new List<Resorte>();
     private readonly List<Capa> capas = new List<Capa>();
 
-    private readonly Grid raiz;
-    private readonly Path forma, burbuja;
-    private readonly DropShadowEffect sombra;
-    private readonly Canvas capa, capaBurbuja;
-    private readonly Border arte;
+    private readonly Grid raiz = new Grid();
+    // La isla y la burbuja de al lado, negras; Dibujar les pone la figura.
+    private readonly Path forma = new Path { Fill = Brushes.Black }, burbuja = new Path { Fill = Brushes.Black };
+    // Dibujar le ajusta el difuminado, la distancia y la opacidad.
+    private readonly DropShadowEffect sombra = new DropShadowEffect { Color = Colors.Black, Direction = 270 };
+    private readonly Canvas capa = new Canvas(), capaBurbuja = new Canvas();
+    private readonly Border arte = new Border();
     private Viewbox? notaArte;
-    private readonly Image brilloArte;
-    private readonly Canvas barras;
-    private readonly ScaleTransform escalaBarras;
+    private readonly Image brilloArte = new Image();
+    private readonly Canvas barras = new Canvas { Width = BarrasAncho, Height = BarrasAlto };
+    private readonly ScaleTransform escalaBarras = new ScaleTransform();
     private readonly Rectangle[] palos = new Rectangle[Piezas.Palos];
     private readonly double[] alturaPalo = new double[Piezas.Palos];
     private readonly double[] metaPalo = new double[Piezas.Palos];
@@ -191,31 +198,31 @@ partial class Isla : Window
     private Viewbox? hudParlante, hudSol, cargaRayo;
     private Border? hudRelleno, avisoLogo;
     private Rectangle? cargaPila;
-    private readonly Border[] pestanas;
-    private readonly Canvas[] hojas;
+    private readonly Border[] pestanas = new Border[6];
+    private readonly Canvas[] hojas = new Canvas[6];
     private TextBlock? horaCabecera, porcCabecera, tituloA, artistaA, tiempoIzq, tiempoDer;
     private Canvas? pilaCabecera;
     private Canvas? progreso;
     private Rectangle? pilaRelleno;
     private Rectangle? relleno;
     private Viewbox? iconoPlay, iconoPausa;
-    private readonly FrameworkElement[] botones;
+    private readonly FrameworkElement[] botones = new FrameworkElement[3];
     private Deslizador? deslizVolumen, deslizBrillo;
     private Viewbox? volParlante, volMudo;
     private UIElement? filaBrillo;
     private TextBlock? proxEtiqueta, proxTitulo, proxHora, timerGrande, mesCal, avisoCal;
-    private readonly Border[] chips;
-    private readonly int[] minutosChip;
+    private readonly Border[] chips = new Border[3];
+    private readonly int[] minutosChip = { 5, 10, 15 };
     private Border? botonIniciar, botonPegar;
     private TextBlock? textoIniciar;
-    private readonly TextBlock[] diaLetra, diaNumero;
-    private readonly Ellipse[] diaHoy, diaPunto;
+    private readonly TextBlock[] diaLetra = new TextBlock[7], diaNumero = new TextBlock[7];
+    private readonly Ellipse[] diaHoy = new Ellipse[7], diaPunto = new Ellipse[7];
     private readonly TextBlock[] evHora, evTitulo;
     private readonly List<string> bandeja = new List<string>();
     private Canvas? mosaico;
     private Rectangle? zona;
     private UIElement? zonaVacia;
-    public string Atajo = "Ctrl+Alt+N";
+    public string Atajo = "Alt + Espacio";
     private uint mensajeFranja = 0;
     private bool franjaPuesta = false;
     private int cuadrosDiag = 0;
@@ -226,14 +233,21 @@ partial class Isla : Window
     private TextBox? cajaBuscar;
     private TextBlock? pistaBuscar;
     private Rectangle? lineaBuscar;
-    private readonly Border[] filas;
-    private readonly Image[] filaIcono;
-    private readonly TextBlock[] filaNombre, filaDetalle;
+    private readonly Border[] filas = new Border[5];
+    private readonly Image[] filaIcono = new Image[5];
+    private readonly TextBlock[] filaNombre = new TextBlock[5], filaDetalle = new TextBlock[5];
     private List<Resultado> resultados = new List<Resultado>();
     private int seleccion = 0;
-    private readonly FrameworkElement[] evQuitar;
-    private readonly TextBlock[] evHora4, evTitulo4;
-    private readonly string[] evId;
+    private readonly FrameworkElement[] evQuitar = new FrameworkElement[4];
+    private readonly TextBlock[] evHora4 = new TextBlock[4], evTitulo4 = new TextBlock[4];
+    private readonly string[] evId = new string[4];
+
+    // Win32: el atajo de teclado, el estilo de la ventana, los mensajes que llegan y la franja.
+    const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_NOREPEAT = 0x4000, VK_SPACE = 0x20;
+    const int GWL_EXSTYLE = -20, WS_EX_NOACTIVATE = 0x08000000;
+    const int WM_HOTKEY = 0x0312, WM_CLIPBOARDUPDATE = 0x031D, WM_COPYDATA = 0x004A, ABN_POSCHANGED = 1;
+    const uint ABM_NEW = 0, ABM_REMOVE = 1, ABM_QUERYPOS = 2, ABM_SETPOS = 3, ABE_TOP = 1;
+    const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOACTIVATE = 0x10;
 
     [DllImport("user32.dll")] static extern bool AddClipboardFormatListener(nint h);
     [DllImport("shell32.dll")] static extern nuint SHAppBarMessage(uint msg, ref APPBARDATA d);

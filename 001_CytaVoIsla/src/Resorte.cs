@@ -12,6 +12,9 @@ namespace CytaVo.Isla
         readonly double k, c, quieto;
         public Resorte(double v, double respuesta, double amortiguacion, double quieto)
         { Valor = Meta = v; k = Math.Pow(2*Math.PI/respuesta,2); c = 4*Math.PI*amortiguacion/respuesta; this.quieto = quieto; }
+        // frecuencia es la angular (rad/s): la respuesta es 2π/frecuencia. Quieto a 0.002, como las capas.
+        public Resorte(double frecuencia, double amortiguacion, double valorInicial = 0)
+            : this(valorInicial, 2*Math.PI/frecuencia, amortiguacion, .002) { }
         public void Paso(double dt)
         {
             // Steps never exceed 1/240 s, so a 1/60 s frame runs 4 steps. Velocity is updated
@@ -81,5 +84,7 @@ namespace CytaVo.Isla
         public byte[] Caratula;
         public TimeSpan Posicion, Duracion;
         public DateTime Medida;
+        // Nada sonando: el estado con que arranca la isla.
+        public static readonly EstadoMusica Reposo = new EstadoMusica();
     }
 }

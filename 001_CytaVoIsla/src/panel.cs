@@ -61,6 +61,11 @@ namespace CytaVo.Isla
         public static readonly MediaColor Verde = MediaColor.FromRgb(48, 209, 88);
         public static readonly MediaColor Rojo = MediaColor.FromRgb(255, 69, 58);
         public static readonly MediaColor Azul = MediaColor.FromRgb(10, 132, 255);
+        // El acento antes de que una carátula ponga el suyo.
+        public static readonly MediaColor Rosa = MediaColor.FromRgb(255, 55, 95);
+
+        // Las barras del ecualizador.
+        public const int Palos = 4;
 
         public static SolidColorBrush Pincel(MediaColor c)
         {
@@ -92,7 +97,7 @@ namespace CytaVo.Isla
             };
         }
 
-        public static T Poner<T>(Canvas c, T e, double x, double y) where T : UIElement
+        public static T Poner<T>(this Canvas c, T e, double x, double y) where T : UIElement
         {
             Canvas.SetLeft(e, x);
             Canvas.SetTop(e, y);
