@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace CytaVo.Isla
@@ -25,18 +24,9 @@ namespace CytaVo.Isla
             Color cFondo, cTexto, cTexto2, cLinea;
             VentanaAjustes.Colores(oscuro, out cFondo, out _, out _, out cTexto, out cTexto2, out cLinea, out _);
 
-            Title = "Conectar correo";
-            WindowStyle = WindowStyle.None; AllowsTransparency = true;
-            Background = Brushes.Transparent; ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            var p = VentanaAjustes.Chica(this, "Conectar correo", oscuro, cFondo);
             // La hoja visible mide 400 de ancho: el margen de 20 deja ver la sombra.
-            Width = 440; SizeToContent = SizeToContent.Height; FontFamily = Piezas.Inter;
-            TextOptions.SetTextRenderingMode(this, TextRenderingMode.Grayscale);
-
-            var hoja = VentanaAjustes.Hoja(oscuro, cFondo);
-            var p = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
-            hoja.Child = p;
-            Content = hoja;
+            Width = 440; SizeToContent = SizeToContent.Height;
 
             p.Children.Add(new TextBlock { Text = "Conectar tu correo", FontSize = 21, FontWeight = FontWeights.SemiBold, Foreground = Piezas.Pincel(cTexto) });
             p.Children.Add(new TextBlock { Text = "Funciona con Gmail, Yahoo e iCloud. Usa la «contraseña de aplicación» que genera tu proveedor, no la contraseña de siempre.",
@@ -55,17 +45,11 @@ namespace CytaVo.Isla
             mensaje = new TextBlock { FontSize = 12, Foreground = Piezas.Pincel(cTexto2), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
             p.Children.Add(mensaje);
 
-            var botones = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-            botones.Children.Add(VentanaAjustes.Boton("Cancelar", false, Close, oscuro, cTexto));
-            var conectar = (FrameworkElement)VentanaAjustes.Boton("Conectar", true, Conectar, oscuro, cTexto);
-            conectar.Margin = new Thickness(8, 0, 0, 0);
-            botones.Children.Add(conectar);
-            p.Children.Add(botones);
+            p.Children.Add(VentanaAjustes.Botones("Conectar", Conectar, Close, oscuro, cTexto));
 
             // Una prueba que responde con la ventana ya cerrada no guarda nada ni la vuelve a cerrar.
             Closed += delegate { cerrada = true; };
             Loaded += delegate { cuenta.Focus(); };
-            KeyDown += delegate(object s, KeyEventArgs e) { if (e.Key == Key.Escape) Close(); };
         }
 
         private void Conectar()

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace CytaVo.Isla
@@ -25,19 +24,10 @@ namespace CytaVo.Isla
             Color cFondo, cTexto, cTexto2, cLinea;
             VentanaAjustes.Colores(oscuro, out cFondo, out _, out _, out cTexto, out cTexto2, out cLinea, out _);
 
-            Title = "Agregar evento";
-            WindowStyle = WindowStyle.None; AllowsTransparency = true;
-            Background = Brushes.Transparent; ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            var p = VentanaAjustes.Chica(this, "Agregar evento", oscuro, cFondo);
             // Encima de todo, como la isla desde donde se abre. La hoja visible mide 360 x 380.
             Topmost = true;
-            Width = 400; Height = 420; FontFamily = Piezas.Inter;
-            TextOptions.SetTextRenderingMode(this, TextRenderingMode.Grayscale);
-
-            var hoja = VentanaAjustes.Hoja(oscuro, cFondo);
-            var p = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
-            hoja.Child = p;
-            Content = hoja;
+            Width = 400; Height = 420;
 
             p.Children.Add(new TextBlock { Text = "Nuevo evento", FontSize = 21, FontWeight = FontWeights.SemiBold, Foreground = Piezas.Pincel(cTexto) });
             string fecha = this.dia.ToString("dddd d 'de' MMMM", new CultureInfo("es-ES"));
@@ -68,15 +58,9 @@ namespace CytaVo.Isla
             mensaje = new TextBlock { FontSize = 12, Foreground = Piezas.Pincel(Piezas.Rojo), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0) };
             p.Children.Add(mensaje);
 
-            var botones = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-            botones.Children.Add(VentanaAjustes.Boton("Cancelar", false, Close, oscuro, cTexto));
-            var guardar = (FrameworkElement)VentanaAjustes.Boton("Guardar", true, Guardar, oscuro, cTexto);
-            guardar.Margin = new Thickness(8, 0, 0, 0);
-            botones.Children.Add(guardar);
-            p.Children.Add(botones);
+            p.Children.Add(VentanaAjustes.Botones("Guardar", Guardar, Close, oscuro, cTexto));
 
             Loaded += delegate { titulo.Focus(); };
-            KeyDown += delegate(object s, KeyEventArgs e) { if (e.Key == Key.Escape) Close(); };
         }
 
         private void Guardar()
