@@ -126,11 +126,7 @@ namespace CytaVo.Isla
             {
                 if (abierta || buscando || alerta == null || alerta.Accion == null) return;
                 if (alerta.Hasta < DateTime.UtcNow) return;
-                var acc = alerta.Accion;
-                // The alert is closed before its action runs, so an alert raised by the action is
-                // shown rather than queued behind this one.
-                CerrarAlerta();
-                acc();
+                TocarAlerta();
                 e.Handled = true;
             };
 
@@ -539,6 +535,16 @@ namespace CytaVo.Isla
             }
             alerta = null;
             Metas();
+        }
+
+        // Tocar la alerta: se cierra y hace su acción, si trae.
+        void TocarAlerta()
+        {
+            var acc = alerta != null ? alerta.Accion : null;
+            // The alert is closed before its action runs, so an alert raised by the action is
+            // shown rather than queued behind this one.
+            CerrarAlerta();
+            if (acc != null) acc();
         }
 
         void TiempoCumplido()

@@ -74,7 +74,6 @@ namespace CytaVo.Isla
             // Si el aviso es de correo, abre la bandeja de entrada de Gmail; si trae acción, la hace
             Piezas.Tocable(capaAviso.G, null, 0, () =>
             {
-                var acc = alerta != null ? alerta.Accion : null;
                 // Any alert that is not mail, including one with no notice, just closes.
                 if (alerta != null && alerta.Aviso != null && alerta.Aviso.EsCorreo)
                 {
@@ -83,8 +82,7 @@ namespace CytaVo.Isla
                     try { Process.Start("https://mail.google.com/mail/u/0/#inbox"); }
                     catch (Exception) { }
                 }
-                CerrarAlerta();
-                if (acc != null) acc();
+                TocarAlerta();
             });
             // A Transparent background makes the whole layer hit-testable. With a null background,
             // taps would register only on the text and the logo.
@@ -107,7 +105,7 @@ namespace CytaVo.Isla
             Piezas.Poner(capaEvento.G, fecha, 16, 16);
             eventoCuando = Piezas.Poner(capaEvento.G, Piezas.Texto(12.5, FontWeights.Medium, Piezas.Gris, 320), 68, 15);
             eventoTitulo = Piezas.Poner(capaEvento.G, Piezas.Texto(15, FontWeights.SemiBold, Colors.White, 330), 68, 34);
-            Piezas.Tocable(capaEvento.G, null, 0, () => { var acc = alerta != null ? alerta.Accion : null; CerrarAlerta(); if (acc != null) acc(); });
+            Piezas.Tocable(capaEvento.G, null, 0, TocarAlerta);
             // Transparent so a tap anywhere on the card closes the alert, not only on the text.
             capaEvento.G.Background = Brushes.Transparent;
 

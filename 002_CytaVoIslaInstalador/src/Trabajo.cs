@@ -48,10 +48,7 @@ namespace CytaVo.IslaInstalador {
         }
 
         public static void Instalar(bool conWindows, bool conAcceso, Action<string, double> avance) {
-            Aviso = "";
-            string paso = "";
-            Action<string, double> decir = (t, f) => { paso = t; avance(t, f); };
-            try {
+            Pasos(avance, decir => {
                 // La isla que está abierta (puede ser la que pidió esta actualización) suelta sus archivos.
                 decir("Cerrando la isla…", 0.1);
                 CerrarIsla();
@@ -104,16 +101,11 @@ namespace CytaVo.IslaInstalador {
                 decir("Abriendo la isla…", 1);
                 try { AbrirInstalada(); }
                 catch (Exception) { Avisar("La isla quedó instalada, pero no se pudo abrir: ábrela desde " + Exe + "."); }
-            } catch (Exception e) {
-                throw new Exception("Falló el paso «" + paso.TrimEnd('…') + "»: " + e.Message, e);
-            }
+            });
         }
 
         public static void Desinstalar(Action<string, double> avance) {
-            Aviso = "";
-            string paso = "";
-            Action<string, double> decir = (t, f) => { paso = t; avance(t, f); };
-            try {
+            Pasos(avance, decir => {
                 decir("Cerrando la isla…", 0.15);
                 CerrarIsla();
 
@@ -141,6 +133,17 @@ namespace CytaVo.IslaInstalador {
                         Avisar("No se pudo borrar la carpeta " + Carpeta + ": bórrala a mano cuando cierres esta ventana.");
                     }
                 }
+            });
+        }
+
+        /// <summary>
+        /// Empieza con Aviso vacío y cuenta cada paso con avance; si uno falla, lanza con el nombre de ese paso.
+        /// </summary>
+        private static void Pasos(Action<string, double> avance, Action<Action<string, double>> trabajo) {
+            Aviso = "";
+            string paso = "";
+            try {
+                trabajo((t, f) => { paso = t; avance(t, f); });
             } catch (Exception e) {
                 throw new Exception("Falló el paso «" + paso.TrimEnd('…') + "»: " + e.Message, e);
             }
