@@ -74,10 +74,10 @@ namespace CytaVo.Isla
             // Si el aviso es de correo, abre la bandeja de entrada de Gmail; si trae acción, la hace
             Piezas.Tocable(capaAviso.G, null, 0, () =>
             {
-                // Any alert that is not mail, including one with no notice, just closes.
+                // Any non-mail alert, even one with no notice, closes and runs its action, if any.
                 if (alerta != null && alerta.Aviso != null && alerta.Aviso.EsCorreo)
                 {
-                    // If the browser fails to launch, the exception is ignored, so CerrarAlerta
+                    // If the browser fails to launch, the exception is ignored, so TocarAlerta
                     // still runs and the alert never stays stuck open.
                     try { Process.Start("https://mail.google.com/mail/u/0/#inbox"); }
                     catch (Exception) { }
