@@ -39,25 +39,32 @@ namespace CytaVo.Isla
         private int pedido = -1, miCambio = -1;
         private ManagementEventWatcher vigia;
         private bool trabajando;
+        private readonly object candado = new object();
         private DateTime miCambioHora;
         /// <summary>
         /// Only the latest request matters. Calls made during a write just replace pedido, and one
         /// worker loops until none is pending; 30, 40, 50 in quick succession may write only 30
-        /// then 50.
+        /// then 50. The worker takes pedido and gives up trabajando under the same lock, so a
+        /// request never lands between its last look and its exit.
         /// </summary>
         public void Poner(int nivel)
         {
             nivel = Math.Max(0, Math.Min(100, nivel));
-            Nivel = nivel; pedido = nivel;
-            if (trabajando) return;
-            trabajando = true;
+            Nivel = nivel;
+            lock (candado)
+            {
+                pedido = nivel;
+                if (trabajando) return;
+                trabajando = true;
+            }
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
                 {
-                    while (pedido >= 0)
+                    while (true)
                     {
-                        var n = System.Threading.Interlocked.Exchange(ref pedido, -1);
+                        int n;
+                        lock (candado) { n = pedido; pedido = -1; if (n < 0) { trabajando = false; return; } }
                         // Recorded before the write so the resulting event is recognised as an
                         // echo.
                         miCambio = n; miCambioHora = DateTime.UtcNow;

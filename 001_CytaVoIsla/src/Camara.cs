@@ -85,9 +85,12 @@ namespace CytaVo.Isla
                     new Windows.Graphics.Imaging.BitmapSize { Width = 640, Height = 360 });
                 lector.FrameArrived += Llego;
                 await lector.StartAsync();
+                // Apagar may also have run while the reader was being created or started.
+                if (!encendida) Apagar();
             }
             catch (UnauthorizedAccessException) { Error = "Windows no deja usar la cámara. Revisa «Privacidad → Cámara» en Configuración."; Apagar(); }
-            catch (Exception) { Error = "No pude abrir la cámara (¿la está usando otro programa?)."; Apagar(); }
+            // Switched off halfway, the failure comes from the released capture: it is no error.
+            catch (Exception) { if (encendida) Error = "No pude abrir la cámara (¿la está usando otro programa?)."; Apagar(); }
         }
 
         void Llego(MediaFrameReader s, MediaFrameArrivedEventArgs e)

@@ -253,18 +253,24 @@ namespace CytaVo.Isla
         public Imap(string servidor)
         {
             tcp = new TcpClient();
-            // Connecting asynchronously allows a 15 s limit, which TcpClient.Connect does not
-            // offer. Port 993 is IMAP over TLS from the start.
-            IAsyncResult r = tcp.BeginConnect(servidor, 993, null, null);
-            if (!r.AsyncWaitHandle.WaitOne(15000)) throw new System.IO.IOException("tiempo");
-            tcp.EndConnect(r);
-            ssl = new SslStream(tcp.GetStream(), false);
-            ssl.ReadTimeout = 30000; ssl.WriteTimeout = 30000;
-            // No validation callback is passed, so the default certificate checks against the host
-            // name apply.
-            ssl.AuthenticateAsClient(servidor);
-            // The greeting is read here so it is not taken as a reply to the first command.
-            Linea(); // saludo del servidor
+            // A failure here never reaches the caller's using block, so the socket is closed
+            // before the error goes on.
+            try
+            {
+                // Connecting asynchronously allows a 15 s limit, which TcpClient.Connect does not
+                // offer. Port 993 is IMAP over TLS from the start.
+                IAsyncResult r = tcp.BeginConnect(servidor, 993, null, null);
+                if (!r.AsyncWaitHandle.WaitOne(15000)) throw new System.IO.IOException("tiempo");
+                tcp.EndConnect(r);
+                ssl = new SslStream(tcp.GetStream(), false);
+                ssl.ReadTimeout = 30000; ssl.WriteTimeout = 30000;
+                // No validation callback is passed, so the default certificate checks against the
+                // host name apply.
+                ssl.AuthenticateAsClient(servidor);
+                // The greeting is read here so it is not taken as a reply to the first command.
+                Linea(); // saludo del servidor
+            }
+            catch { tcp.Close(); throw; }
         }
 
         public bool Entrar(string cuenta, string clave)

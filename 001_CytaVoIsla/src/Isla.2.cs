@@ -304,7 +304,10 @@ namespace CytaVo.Isla
             }
             // The disabled message takes precedence over any camera error.
             if (pestana == 5 && !Interruptores.Activo("camara"))
+            {
                 camaraMensaje.Text = "El espejo de cámara está apagado en Ajustes.";
+                camaraMensaje.Visibility = Visibility.Visible;
+            }
             else if (pestana == 5 && camara.Error.Length > 0)
             {
                 camaraMensaje.Text = camara.Error;

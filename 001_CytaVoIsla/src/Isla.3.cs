@@ -502,6 +502,8 @@ namespace CytaVo.Isla
 
         void Mostrar(Alerta a)
         {
+            // El aviso nuevo tapa al que hubiera: si era el del temporizador, su alarma se calla.
+            if (alarma != null) { try { alarma.Stop(); } catch (Exception) { } alarma = null; }
             alerta = a;
             // The end time is set when shown, not when created, so time spent in the queue does
             // not shorten an alert.

@@ -85,10 +85,9 @@ namespace CytaVo.Isla
         private static bool Misma(GlobalSystemMediaTransportControlsSession a, GlobalSystemMediaTransportControlsSession b)
         {
             if (a == null || b == null) return a == null && b == null;
-            // Sessions from the same app id count as the same, so the handlers stay attached. The
-            // cover is still reread below.
-            try { return ReferenceEquals(a, b) || a.SourceAppUserModelId == b.SourceAppUserModelId; }
-            catch { return false; }
+            // Only the same session object counts as the same: another session of the same app (a
+            // different browser tab, say) takes over the handlers and the buttons.
+            return ReferenceEquals(a, b);
         }
 
         private async void Leer(bool conCaratula)
@@ -125,6 +124,9 @@ namespace CytaVo.Isla
                     {
                         estado.Titulo = (prop.Title ?? "").Trim();
                         estado.Artista = (prop.Artist ?? "").Trim();
+                        // A session with an empty or blank title reports Hay as false. It is set
+                        // before the cover, so a cover that fails to load does not hide the song.
+                        estado.Hay = estado.Titulo.Length > 0;
                         // Carátula: los emisores que no la dan NO lanzan, devuelven nulo
                         string clave = estado.App + "\x1" + estado.Titulo + "\x1" + estado.Artista;
                         // The cover is reused only on progress or state reads whose app, title and
@@ -145,8 +147,6 @@ namespace CytaVo.Isla
                             caratula = estado.Caratula;
                         }
                         else { claveCaratula = clave; caratula = null; }
-                        // A session with an empty or blank title reports Hay as false.
-                        estado.Hay = estado.Titulo.Length > 0;
                     }
                 }
                 catch { }

@@ -335,6 +335,12 @@ namespace CytaVo.Isla
                 if (!IsMouseOver) Grosor(6);
                 e.Handled = true;
             };
+            // Losing the capture mid-drag (another window takes the mouse) ends the drag too.
+            LostMouseCapture += (s, e) =>
+            {
+                arrastrando = false;
+                if (!IsMouseOver) Grosor(6);
+            };
             MouseWheel += (s, e) =>
             {
                 // One wheel notch (Delta 120) moves the value by 0.04, e.g. 0.50 becomes 0.54,
