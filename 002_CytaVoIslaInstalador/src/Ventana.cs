@@ -124,8 +124,9 @@ namespace CytaVo.IslaInstalador {
             // closed window.
             CompositionTarget.Rendering += Cuadro;
             Closed += (s, e) => CompositionTarget.Rendering -= Cuadro;
-            // Escape and the close button are both ignored while work is running.
+            // Escape, the close button and Alt + F4 are all ignored while work is running.
             KeyDown += (s, e) => { if (e.Key == Key.Escape && !trabajando) Close(); };
+            Closing += (s, e) => { if (trabajando) e.Cancel = true; };
         }
 
         /// <summary>
