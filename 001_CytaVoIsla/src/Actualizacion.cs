@@ -24,7 +24,7 @@ namespace CytaVo.Isla
             Version r, a;
             // Only versions strictly above 1.5 pass. "1.5" and unparsable text fail, while "1.5.0"
             // passes.
-            return Version.TryParse(v, out r) && Version.TryParse("1.5", out a) && r > a;
+            return Version.TryParse(v, out r) && Version.TryParse(Isla.Version, out a) && r > a;
         }
 
         public static Nueva Revisar()
@@ -34,7 +34,7 @@ namespace CytaVo.Isla
             // The tick count makes each request URL unique, so caches cannot serve a stale
             // manifest.
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Manifiesto + "?t=" + DateTime.UtcNow.Ticks);
-            req.Timeout = 20000; req.ReadWriteTimeout = 20000; req.UserAgent = "DortaLia/1.5";
+            req.Timeout = 20000; req.ReadWriteTimeout = 20000; req.UserAgent = Producto + "/" + Isla.Version;
             using (WebResponse resp = req.GetResponse())
             using (Stream s = resp.GetResponseStream())
             using (StreamReader rd = new StreamReader(s, Encoding.UTF8)) { char[] bz = new char[16384]; int l = rd.ReadBlock(bz, 0, bz.Length); m = new string(bz, 0, l); }
@@ -50,7 +50,7 @@ namespace CytaVo.Isla
             // The signed text is product, version, lowercased hash and size joined by "|", e.g.
             // "DortaLia|1.6|<64 hex>|1048576". Changing the fields or their order invalidates
             // every existing signature.
-            string texto = "DortaLia|" + n.Version + "|" + n.Sha256 + "|" + tam;
+            string texto = Producto + "|" + n.Version + "|" + n.Sha256 + "|" + tam;
             if (!FirmaValida(texto, G("firma"))) return null;
             if (!EsMasNueva(n.Version)) return null;
             return n;
@@ -83,7 +83,7 @@ namespace CytaVo.Isla
             string tmp = dest + ".bajando";
             try { File.Delete(tmp); } catch (Exception) { }
             using (WebClient wc = new WebClient()) {
-                wc.Headers[HttpRequestHeader.UserAgent] = "DortaLia/1.5";
+                wc.Headers[HttpRequestHeader.UserAgent] = Producto + "/" + Isla.Version;
                 wc.DownloadFile(n.Url + "?v=" + n.Version, tmp);
             }
             FileInfo fi = new FileInfo(tmp);

@@ -83,7 +83,7 @@ namespace CytaVo.Isla
             capaReposo = NuevaCapa(ReAncho, Fila, true);
             // The width/height ratio, 83.54/13 ≈ 6.43, matches the header logo's 51.41/8, so both
             // logos keep the same proportions.
-            logoInerte = new Image { Height = 13, Width = 83.53846153846155, Stretch = Stretch.Uniform, IsHitTestVisible = false };
+            logoInerte = new Image { Height = InerteAlto, Width = InerteAlto * InerteProporcion, Stretch = Stretch.Uniform, IsHitTestVisible = false };
             try
             {
                 var b = new BitmapImage();
@@ -151,7 +151,7 @@ namespace CytaVo.Isla
 
         void ArmarCabecera(Canvas g)
         {
-            var logo = new Image { Source = Lobo(), Height = 8, Width = 51.40828402366864, Stretch = Stretch.Uniform, IsHitTestVisible = false };
+            var logo = new Image { Source = Lobo(), Height = 8, Width = 8 * LogoProporcion, Stretch = Stretch.Uniform, IsHitTestVisible = false };
             RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
             Piezas.Poner(g, logo, 15, BarrasAlto);
 
@@ -159,7 +159,7 @@ namespace CytaVo.Isla
             textoClima = Piezas.Poner(g, Piezas.Texto(12.5, FontWeights.SemiBold, Colors.White, 40), -400, 13);
             iconoClima.Visibility = textoClima.Visibility = Visibility.Hidden;
 
-            Piezas.Poner(g, Piezas.BotonRedondo(null, "M10.5,3.5 A6.5,6.5 0 1 1 10.49,3.5 Z M15.4,15.4 L21,21", 30, 15, 0, AbrirBuscador), 590, 7);
+            Piezas.Poner(g, Piezas.BotonRedondo(null, Piezas.Lupa, 30, 15, 0, AbrirBuscador), 590, 7);
             Piezas.Poner(g, Piezas.BotonRedondo(null, IcEngranaje, 30, 17, 0, () => VentanaAjustes.Mostrar(this)), 622, 7);
         }
 
@@ -173,7 +173,7 @@ namespace CytaVo.Isla
             ArmarReposo();
             ArmarNavegador();
             // La luna del no molestar.
-            luna = Piezas.Poner(capa, Piezas.Icono(IcLuna, null, 13, Piezas.Pincel(Color.FromRgb(0xBF, 0x5A, 0xF2)), 1.5), 0, 0);
+            luna = Piezas.Poner(capa, Piezas.Icono(IcLuna, null, 13, Piezas.Pincel(Violeta), 1.5), 0, 0);
             capa.Children.Add(punto);
             todos.Add(fPunto);
         }
@@ -340,7 +340,7 @@ namespace CytaVo.Isla
 
             Canvas.SetLeft(logoInerte, (capaReposo.G.Width - logoInerte.Width) / 2);
             // Centres the 13-px logo in at most 36 px. For example, h = 36 gives 11.5.
-            Canvas.SetTop(logoInerte, (Math.Min(h, 36) - 13) / 2);
+            Canvas.SetTop(logoInerte, (Math.Min(h, 36) - InerteAlto) / 2);
             logo.Opacity = logo.Opacity * (1 - Lim(capaReposo.F.Valor * 1.4));
             Canvas.SetTop(luna, (Math.Min(h, 36) - 13) / 2);
         }

@@ -40,12 +40,12 @@ namespace CytaVo.Isla
             // HUD de volumen
             capaHud = NuevaCapa(360, AbRadio, false);
             hudParlante = Piezas.Poner(capaHud.G, Piezas.Icono(
-                "M3,9 H7 L12,4.5 V19.5 L7,15 H3 Z",
-                "M15.5,8.5 A5,5 0 0 1 15.5,15.5 M18.5,5.5 A9.2,9.2 0 0 1 18.5,18.5",
+                Piezas.Parlante,
+                Piezas.Ondas,
                 19, blanco, 2), 16, Oreja);
             hudSol = Piezas.Poner(capaHud.G, Piezas.Icono(
-                "M12,7.6 A4.4,4.4 0 1 1 11.99,7.6 Z",
-                "M12,1.8 V3.6 M12,20.4 V22.2 M1.8,12 H3.6 M20.4,12 H22.2 M4.8,4.8 L6.1,6.1 M17.9,17.9 L19.2,19.2 M4.8,19.2 L6.1,17.9 M17.9,6.1 L19.2,4.8",
+                Piezas.SolCentro,
+                Piezas.SolRayos,
                 19, blanco, 2), 16, Oreja);
             var pista = new Border { Width = 240, Height = 6, CornerRadius = new CornerRadius(3), Background = Piezas.Pincel(56, Colors.White) };
             Piezas.Poner(capaHud.G, pista, 48, 16);
@@ -58,7 +58,7 @@ namespace CytaVo.Isla
             // 3) Cargador
             capaCarga = NuevaCapa(340, AbRadio, false);
             cargaRayo = Piezas.Poner(capaCarga.G, Piezas.Icono(
-                "M13.5,2 L4.5,13.5 H11 L10,22 L19.5,10 H13 Z", null,
+                Piezas.Rayo, null,
                 BarrasAlto, Piezas.Pincel(Piezas.Verde), 2), 14, Oreja);
             cargaTexto = Piezas.Poner(capaCarga.G, Piezas.Texto(13.5, FontWeights.SemiBold, Colors.White, 160), AbRadio, Oreja);
             cargaPorc = Piezas.Poner(capaCarga.G, Piezas.Texto(13.5, FontWeights.SemiBold, Piezas.Verde, 64), 220, Oreja);
@@ -128,7 +128,7 @@ namespace CytaVo.Isla
             // Quality bias gives a smoother blur at a higher rendering cost than Performance.
             brilloArte.Effect = new BlurEffect { Radius = AbRadio, RenderingBias = RenderingBias.Quality };
             notaArte = Piezas.Icono(
-                "M8,4 L20,2 L20,15.5 A3.2,3.2 0 1 1 18,12.6 L18,6.2 L10,7.6 L10,17.5 A3.2,3.2 0 1 1 8,14.6 Z", null,
+                Piezas.Nota, null,
                 40, Piezas.Pincel(Color.FromRgb(142, 142, 147)), 2);
             notaArte.HorizontalAlignment = HorizontalAlignment.Center;
             notaArte.VerticalAlignment = VerticalAlignment.Center;
@@ -237,16 +237,16 @@ namespace CytaVo.Isla
             // Centrados en X = 297
             double cx = 297;
             botones[0] = Piezas.Poner(h, Piezas.BotonRedondo(
-                "M23,5 L12,12 L23,19 Z M12,5 L1,12 L12,19 Z", null, 44, 22, 0,
+                Piezas.Anterior, null, 44, 22, 0,
                 () => musica.Anterior()), cx - 58 - 22, 142);
 
             // The Transparent background makes the whole 44 px square clickable, not just the icon
             // strokes.
             var botonPlay = new Grid { Width = 44, Height = 44, Background = Brushes.Transparent };
             var circulo = new Ellipse { Fill = Brushes.White, Opacity = 0 };
-            iconoPlay = Piezas.Icono("M6,3 L21,12 L6,21 Z", null, 24, Brushes.White, 2);
+            iconoPlay = Piezas.Icono(Piezas.Play, null, 24, Brushes.White, 2);
             iconoPlay.Margin = new Thickness(2, 0, 0, 0);
-            iconoPausa = Piezas.Icono("M5,3 H10 V21 H5 Z M14,3 H19 V21 H14 Z", null, 24, Brushes.White, 2);
+            iconoPausa = Piezas.Icono(Piezas.Pausa, null, 24, Brushes.White, 2);
             // Grid draws children in insertion order, so the circle goes first and stays under the
             // play and pause icons.
             botonPlay.Children.Add(circulo);
@@ -264,15 +264,15 @@ namespace CytaVo.Isla
             botones[1] = Piezas.Poner(h, botonPlay, cx - 22, 142);
 
             botones[2] = Piezas.Poner(h, Piezas.BotonRedondo(
-                "M1,5 L12,12 L1,19 Z M12,5 L23,12 L12,19 Z", null, 44, 22, 0,
+                Piezas.Siguiente, null, 44, 22, 0,
                 () => musica.Siguiente()), cx + 58 - 22, 142);
 
             // Separador y volumen
             Piezas.Poner(h, new Rectangle { Width = 1, Height = 140, Fill = Piezas.Pincel(38, Colors.White) }, 452, 52);
             // Same here: the whole 22 px square takes the tap, not only the speaker outline.
             var botonVolumen = new Grid { Width = 22, Height = 22, Background = Brushes.Transparent };
-            volParlante = Piezas.Icono("M3,9 H7 L12,4.5 V19.5 L7,15 H3 Z", "M15.5,8.5 A5,5 0 0 1 15.5,15.5 M18.5,5.5 A9.2,9.2 0 0 1 18.5,18.5", BarrasAlto, Brushes.White, 2);
-            volMudo = Piezas.Icono("M3,9 H7 L12,4.5 V19.5 L7,15 H3 Z", "M16,9.5 L21,14.5 M21,9.5 L16,14.5", BarrasAlto, Piezas.Pincel(Piezas.Gris), 2);
+            volParlante = Piezas.Icono(Piezas.Parlante, Piezas.Ondas, BarrasAlto, Brushes.White, 2);
+            volMudo = Piezas.Icono(Piezas.Parlante, Piezas.Mudo, BarrasAlto, Piezas.Pincel(Piezas.Gris), 2);
             botonVolumen.Children.Add(volParlante);
             botonVolumen.Children.Add(volMudo);
             Piezas.Tocable(botonVolumen, null, 0, () => volumen.AlternarSilencio());
@@ -287,8 +287,8 @@ namespace CytaVo.Isla
             // Brillo
             var fila = new Canvas { Width = 180, Height = 26 };
             Piezas.Poner(fila, Piezas.Icono(
-                "M12,7.6 A4.4,4.4 0 1 1 11.99,7.6 Z",
-                "M12,1.8 V3.6 M12,20.4 V22.2 M1.8,12 H3.6 M20.4,12 H22.2 M4.8,4.8 L6.1,6.1 M17.9,17.9 L19.2,19.2 M4.8,19.2 L6.1,17.9 M17.9,6.1 L19.2,4.8",
+                Piezas.SolCentro,
+                Piezas.SolRayos,
                 BarrasAlto, Brushes.White, 2), 2, 2);
             deslizBrillo = Piezas.Poner(fila, new Deslizador(140), 30, 1);
             // The brightness setter takes a whole percentage, so the slider value is scaled and
@@ -417,7 +417,7 @@ namespace CytaVo.Isla
                 evHora4[i] = Piezas.Poner(h, Piezas.Texto(FiRadio, FontWeights.Medium, Piezas.Gris, 64), 348, 74 + i * 30);
                 evTitulo4[i] = Piezas.Poner(h, Piezas.Texto(13, FontWeights.SemiBold, Colors.White, 196), 414, 73 + i * 30);
                 // Rows with no event have a null id, and tapping their button does nothing.
-                evQuitar[i] = BotonMini("M7,7 L17,17 M17,7 L7,17", () => { if (evId[f] != null) calendario.QuitarLocal(evId[f]); });
+                evQuitar[i] = BotonMini(Piezas.Cerrar, () => { if (evId[f] != null) calendario.QuitarLocal(evId[f]); });
                 Piezas.Poner(h, evQuitar[i], 614, 70 + i * 30);
             }
 

@@ -226,8 +226,8 @@ namespace CytaVo.Isla
                 nombre.MaxHeight = Fila;
 
                 // ruta is declared inside the loop, so each card's buttons capture their own path.
-                Grid quitar = BotonMini("M7,7 L17,17 M17,7 L7,17", () => { bandeja.Remove(ruta); GuardarBandeja(); PintarBandeja(); });
-                Grid compartir = BotonMini("M12,3 V14.5 M8,7 L12,3 L16,7 M5.5,11 V20.5 H18.5 V11",
+                Grid quitar = BotonMini(Piezas.Cerrar, () => { bandeja.Remove(ruta); GuardarBandeja(); PintarBandeja(); });
+                Grid compartir = BotonMini(Piezas.Compartir,
                     () => { if (!Compartir.Archivo(miVentana, ruta)) System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + ruta + "\""); });
                 Piezas.Poner(carta, quitar, 60, 0);
                 Piezas.Poner(carta, compartir, 2, 0);
@@ -315,7 +315,7 @@ namespace CytaVo.Isla
                     filaIcono[i].Source = Iconos.De(r.Ruta, 64);
                 else
                     // Web y cuenta no tienen archivo: se les dibuja un icono propio.
-                    filaIcono[i].Source = IconoDibujado(r.Tipo == "web" ? "M10.5,3.5 A6.5,6.5 0 1 1 10.49,3.5 Z M15.4,15.4 L21,21" : "M5,9 H19 M5,15 H19");
+                    filaIcono[i].Source = IconoDibujado(r.Tipo == "web" ? Piezas.Lupa : "M5,9 H19 M5,15 H19");
             }
         }
 

@@ -22,7 +22,7 @@ namespace CytaVo.Isla {
       }, 24, 40 + 10);
       // estado vacío: invitación a arrastrar
       var vacio = new Canvas { Width = 612, Height = 150, IsHitTestVisible = false };
-      vacio.Poner(Piezas.Icono(null, "M3,13 L5.6,5 H18.4 L21,13 V19.5 H3 Z M3,13 H8.2 L9.6,15.6 H14.4 L15.8,13 H21",
+      vacio.Poner(Piezas.Icono(null, Piezas.Bandeja,
         30, Piezas.Pincel(Piezas.Gris), 1.8), 291, 40);
       var info = vacio.Poner(Piezas.Texto(13, FontWeights.Medium, Piezas.Gris, 612), 0, 82);
       info.Text = "Arrastra archivos hasta la isla para tenerlos a mano";
@@ -34,9 +34,9 @@ namespace CytaVo.Isla {
 
     // Un solo cuadro que busca apps, archivos y calcula: al toque, como Spotlight.
     void ArmarBuscador() {
-      capaBuscar = NuevaCapa(600, 440, false);
+      capaBuscar = NuevaCapa(BuAncho, VAlto, false);
       var c = capaBuscar.G;
-      c.Poner(Piezas.Icono(null, "M10.5,3.5 A6.5,6.5 0 1 1 10.49,3.5 Z M15.4,15.4 L21,21", 21, Piezas.Pincel(Piezas.Gris), 2.2),
+      c.Poner(Piezas.Icono(null, Piezas.Lupa, 21, Piezas.Pincel(Piezas.Gris), 2.2),
         22, BarrasAlto);
       pistaBuscar = c.Poner(Piezas.Texto(19, FontWeights.Normal, Color.FromRgb(0x63, 0x63, 0x66), 500), 56, 15);
       pistaBuscar.Text = "Buscar apps, archivos o hacer cuentas";
@@ -62,7 +62,7 @@ namespace CytaVo.Isla {
         else if (e.Key == Key.Up && resultados.Count > 0) { seleccion = (seleccion - 1 + resultados.Count) % resultados.Count; PintarResultados(); e.Handled = true; }
         else if (e.Key == Key.Enter && resultados.Count > 0) { AbrirResultado(seleccion); e.Handled = true; }
       };
-      lineaBuscar = c.Poner(new Rectangle { Width = 600, Height = 1, Fill = Piezas.Pincel(34, Colors.White) }, 0, 57);
+      lineaBuscar = c.Poner(new Rectangle { Width = BuAncho, Height = 1, Fill = Piezas.Pincel(34, Colors.White) }, 0, 57);
       for (int i = 0; i < 5; i++) {
         // Each handler needs its own copy of the index; the loop variable would be 5 in all of
         // them.

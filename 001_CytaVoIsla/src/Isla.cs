@@ -33,9 +33,9 @@ partial class Isla : Window
     const double VAncho = 860, VAlto = 440;
     const double Oreja = 10;
     /// <summary>
-    /// Horizontal centre of the window, VAncho / 2.
+    /// Horizontal centre of the window.
     /// </summary>
-    const double Cx = 430;
+    const double Cx = VAncho / 2;
 
     const double AbAncho = 660, AbAlto = 214, AbRadio = 38;
     const double MuAncho = 300;
