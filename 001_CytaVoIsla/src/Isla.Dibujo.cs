@@ -87,7 +87,7 @@ internal partial class Isla : Window
         if (abierta && !buscando)
         {
             const double cardX = 100;
-            aX = cardX + 28; aY = 50; aT = 118; aR = BarrasAlto;
+            aX = cardX + 28; aY = 50; aT = 118; aR = 18;
             bT = 1; bX = cardX + 414; bY = 58;
             cArte = pestana == 0; cBarras = pestana == 0 && estado.Hay;
         }
@@ -95,7 +95,7 @@ internal partial class Isla : Window
         {
             const double aX0 = 238;
             bT = 1; aX = aX0 + 13; aY = 13; aT = 44; aR = 11;
-            bX = aX0 + 384 - BarrasAlto - BarrasAncho; bY = 26;
+            bX = aX0 + 384 - 18 - BarrasAncho; bY = 26;
             cArte = cBarras = true;
         }
         else
@@ -232,8 +232,8 @@ internal partial class Isla : Window
     {
         double w = Math.Max(60, ancho.Valor), h = Math.Max(20, alto.Valor);
         // The radius is clamped to at least 4 and to at most h - Oreja - 1 and w/2 - 1, so the
-        // corner curves never overlap. Example: w = 100, h = 30, Oreja = 8, radio 40 gives r =
-        // min(40, 21, 49) = 21.
+        // corner curves never overlap. Example: w = 100, h = 30, Oreja = 10, radio 40 gives r =
+        // min(40, 19, 49) = 19.
         double r = Math.Max(4, Math.Min(radio.Valor, Math.Min(h - Oreja - 1, w / 2 - 1)));
         // The outline and clip are rebuilt only when the size or radius actually changed.
         if (w != ultAncho || h != ultAlto || r != ultRadio)
@@ -253,7 +253,7 @@ internal partial class Isla : Window
         // Sombra: crece con la tapa abierta o el buscador
         double pa = Lim(capaAbierta.F.Valor), pb = Lim(capaBuscar.F.Valor);
         double grande = Math.Max(pa, pb);
-        sombra.BlurRadius = FiRadio + 30 * grande;
+        sombra.BlurRadius = 12 + 30 * grande;
         sombra.ShadowDepth = 3 + 8 * grande;
         sombra.Opacity = 0.28 + 0.27 * grande;
 

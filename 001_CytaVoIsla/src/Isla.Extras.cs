@@ -153,7 +153,7 @@ namespace CytaVo.Isla
         {
             var logo = new Image { Source = Lobo(), Height = 8, Width = 8 * LogoProporcion, Stretch = Stretch.Uniform, IsHitTestVisible = false };
             RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
-            Piezas.Poner(g, logo, 15, BarrasAlto);
+            Piezas.Poner(g, logo, 15, 18);
 
             iconoClima = Piezas.Poner(g, Piezas.Icono(null, "M12,12 H12.1", 17, Brushes.White, 1.8), -400, 13);
             textoClima = Piezas.Poner(g, Piezas.Texto(12.5, FontWeights.SemiBold, Colors.White, 40), -400, 13);
@@ -165,10 +165,10 @@ namespace CytaVo.Isla
 
         void ArmarChip()
         {
-            capaChip = NuevaCapa(380, AbRadio, false);
-            chipIcono = Piezas.Poner(capaChip.G, new Grid { Width = 19, Height = 19 }, 16, Oreja);
-            chipIzq = Piezas.Poner(capaChip.G, Piezas.Texto(13.5, FontWeights.SemiBold, Colors.White, 190), 44, Oreja);
-            chipDer = Piezas.Poner(capaChip.G, Piezas.Texto(13, FontWeights.Medium, Piezas.Gris, 150), AbAlto, 10.5);
+            capaChip = NuevaCapa(380, 38, false);
+            chipIcono = Piezas.Poner(capaChip.G, new Grid { Width = 19, Height = 19 }, 16, 10);
+            chipIzq = Piezas.Poner(capaChip.G, Piezas.Texto(13.5, FontWeights.SemiBold, Colors.White, 190), 44, 10);
+            chipDer = Piezas.Poner(capaChip.G, Piezas.Texto(13, FontWeights.Medium, Piezas.Gris, 150), 214, 10.5);
             chipDer.TextAlignment = TextAlignment.Right;
             ArmarReposo();
             ArmarNavegador();
@@ -187,12 +187,12 @@ namespace CytaVo.Isla
                 // The lambda captures a per-iteration copy of i, so each card copies its own
                 // index.
                 int n = i;
-                var lin = new Canvas { Width = MuAncho, Height = 44 };
-                tarjetaTexto[i] = Piezas.Poner(lin, Piezas.Texto(12.5, FontWeights.Medium, Colors.White, 276), FiRadio, 6);
-                tarjetaHora[i] = Piezas.Poner(lin, Piezas.Texto(11, FontWeights.Normal, Piezas.Gris, 276), FiRadio, 24);
+                var lin = new Canvas { Width = 300, Height = 44 };
+                tarjetaTexto[i] = Piezas.Poner(lin, Piezas.Texto(12.5, FontWeights.Medium, Colors.White, 276), 12, 6);
+                tarjetaHora[i] = Piezas.Poner(lin, Piezas.Texto(11, FontWeights.Normal, Piezas.Gris, 276), 12, 24);
                 tarjetas[i] = Piezas.Poner(h, new Border
                 {
-                    Width = MuAncho, Height = 44, CornerRadius = new CornerRadius(Oreja),
+                    Width = 300, Height = 44, CornerRadius = new CornerRadius(10),
                     Background = Piezas.Pincel(Piezas.Gris2), Child = lin
                 }, 24 + (i % 2) * 312, 48 + (i / 2) * 52);
                 Piezas.Tocable(tarjetas[i], null, 0, () => CopiarDeNuevo(n));

@@ -34,40 +34,40 @@ namespace CytaVo.Isla
 
             // 3) Canción
             capaCancion = NuevaCapa(384, 70, false);
-            tituloV = Piezas.Poner(capaCancion.G, Piezas.Texto(14, FontWeights.SemiBold, Colors.White, ReAncho), 68, 15);
-            artistaV = Piezas.Poner(capaCancion.G, Piezas.Texto(12.5, FontWeights.Normal, Piezas.Gris, ReAncho), 68, 35);
+            tituloV = Piezas.Poner(capaCancion.G, Piezas.Texto(14, FontWeights.SemiBold, Colors.White, 250), 68, 15);
+            artistaV = Piezas.Poner(capaCancion.G, Piezas.Texto(12.5, FontWeights.Normal, Piezas.Gris, 250), 68, 35);
 
             // HUD de volumen
-            capaHud = NuevaCapa(360, AbRadio, false);
+            capaHud = NuevaCapa(360, 38, false);
             hudParlante = Piezas.Poner(capaHud.G, Piezas.Icono(
                 Piezas.Parlante,
                 Piezas.Ondas,
-                19, blanco, 2), 16, Oreja);
+                19, blanco, 2), 16, 10);
             hudSol = Piezas.Poner(capaHud.G, Piezas.Icono(
                 Piezas.SolCentro,
                 Piezas.SolRayos,
-                19, blanco, 2), 16, Oreja);
+                19, blanco, 2), 16, 10);
             var pista = new Border { Width = 240, Height = 6, CornerRadius = new CornerRadius(3), Background = Piezas.Pincel(56, Colors.White) };
             Piezas.Poner(capaHud.G, pista, 48, 16);
             // It starts at 120 of the 240 px track, which is half. It is added after pista, at the
             // same spot, so it covers the track.
             hudRelleno = Piezas.Poner(capaHud.G, new Border { Width = 120, Height = 6, CornerRadius = new CornerRadius(3), Background = blanco }, 48, 16);
-            hudValor = Piezas.Poner(capaHud.G, Piezas.Texto(13, FontWeights.SemiBold, Colors.White, 44), MuAncho, Oreja);
+            hudValor = Piezas.Poner(capaHud.G, Piezas.Texto(13, FontWeights.SemiBold, Colors.White, 44), 300, 10);
             hudValor.TextAlignment = TextAlignment.Right;
 
             // 3) Cargador
-            capaCarga = NuevaCapa(340, AbRadio, false);
+            capaCarga = NuevaCapa(340, 38, false);
             cargaRayo = Piezas.Poner(capaCarga.G, Piezas.Icono(
                 Piezas.Rayo, null,
-                BarrasAlto, Piezas.Pincel(Piezas.Verde), 2), 14, Oreja);
-            cargaTexto = Piezas.Poner(capaCarga.G, Piezas.Texto(13.5, FontWeights.SemiBold, Colors.White, 160), AbRadio, Oreja);
-            cargaPorc = Piezas.Poner(capaCarga.G, Piezas.Texto(13.5, FontWeights.SemiBold, Piezas.Verde, 64), 220, Oreja);
+                18, Piezas.Pincel(Piezas.Verde), 2), 14, 10);
+            cargaTexto = Piezas.Poner(capaCarga.G, Piezas.Texto(13.5, FontWeights.SemiBold, Colors.White, 160), 38, 10);
+            cargaPorc = Piezas.Poner(capaCarga.G, Piezas.Texto(13.5, FontWeights.SemiBold, Piezas.Verde, 64), 220, 10);
             cargaPorc.TextAlignment = TextAlignment.Right;
             Piezas.Poner(capaCarga.G, Piezas.Pila(out cargaPila), 292, 12.5);
 
             // 4) Aviso instalado
-            capaAviso = NuevaCapa(VAlto, 80, false);
-            avisoLogo = Piezas.Poner(capaAviso.G, new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(11), Background = Piezas.Pincel(Piezas.Gris2) }, 16, BarrasAlto);
+            capaAviso = NuevaCapa(440, 80, false);
+            avisoLogo = Piezas.Poner(capaAviso.G, new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(11), Background = Piezas.Pincel(Piezas.Gris2) }, 16, 18);
             avisoApp = Piezas.Poner(capaAviso.G, Piezas.Texto(11.5, FontWeights.Medium, Piezas.Gris, 340), 72, 13);
             avisoTitulo = Piezas.Poner(capaAviso.G, Piezas.Texto(14, FontWeights.SemiBold, Colors.White, 350), 72, 30);
             avisoTexto = Piezas.Poner(capaAviso.G, Piezas.Texto(12.5, FontWeights.Normal, Piezas.Gris, 350), 72, 50);
@@ -114,8 +114,8 @@ namespace CytaVo.Isla
             Piezas.Poner(capaTiempo.G, Anillo(40, out arcoTiempo), 16, 16);
             var hecho = Piezas.Poner(capaTiempo.G, Piezas.Texto(15, FontWeights.SemiBold, Colors.White, 210), 68, 15);
             hecho.Text = "Tiempo cumplido";
-            tiempoSub = Piezas.Poner(capaTiempo.G, Piezas.Texto(12.5, FontWeights.Normal, Piezas.Gris, 210), 68, AbRadio);
-            var listo = Piezas.Pastilla("Listo", 70, Fila, Piezas.Naranja, Colors.Black, 13.5, CerrarAlerta);
+            tiempoSub = Piezas.Poner(capaTiempo.G, Piezas.Texto(12.5, FontWeights.Normal, Piezas.Gris, 210), 68, 38);
+            var listo = Piezas.Pastilla("Listo", 70, 32, Piezas.Naranja, Colors.Black, 13.5, CerrarAlerta);
             Piezas.Poner(capaTiempo.G, listo, 294, 20);
 
             ArmarChip();
@@ -126,7 +126,7 @@ namespace CytaVo.Isla
             // Carátula de la canción con su resplandor difuminado
             capa.Children.Add(brilloArte);
             // Quality bias gives a smoother blur at a higher rendering cost than Performance.
-            brilloArte.Effect = new BlurEffect { Radius = AbRadio, RenderingBias = RenderingBias.Quality };
+            brilloArte.Effect = new BlurEffect { Radius = 38, RenderingBias = RenderingBias.Quality };
             notaArte = Piezas.Icono(
                 Piezas.Nota, null,
                 40, Piezas.Pincel(Color.FromRgb(142, 142, 147)), 2);
@@ -185,7 +185,7 @@ namespace CytaVo.Isla
                 Piezas.Tocable(pestanas[i], null, 0, () => Pestana(n));
             }
 
-            porcCabecera = Piezas.Texto(FiRadio, FontWeights.Medium, Piezas.Gris, 50);
+            porcCabecera = Piezas.Texto(12, FontWeights.Medium, Piezas.Gris, 50);
             pilaCabecera = Piezas.Poner(h, Piezas.Pila(out pilaRelleno), 486 + 20, 15.5);
             horaCabecera = Piezas.Poner(h, Piezas.Texto(12.5, FontWeights.SemiBold, Colors.White, 50), 512 + 22, 13);
             horaCabecera.TextAlignment = TextAlignment.Right;
@@ -228,10 +228,10 @@ namespace CytaVo.Isla
             // The fill starts at zero width. It is added after the track so it draws on top of it.
             relleno = new Rectangle { Width = 0, Height = 5, RadiusX = 2.5, RadiusY = 2.5, Fill = Brushes.White };
             progreso.Children.Add(relleno);
-            tiempoIzq = Piezas.Poner(progreso, Piezas.Texto(11, FontWeights.Medium, Piezas.Gris, 80), 0, Oreja);
+            tiempoIzq = Piezas.Poner(progreso, Piezas.Texto(11, FontWeights.Medium, Piezas.Gris, 80), 0, 10);
             // The right label spans 182 to 262, so its right-aligned text ends flush with the
             // track.
-            tiempoDer = Piezas.Poner(progreso, Piezas.Texto(11, FontWeights.Medium, Piezas.Gris, 80), 182, Oreja);
+            tiempoDer = Piezas.Poner(progreso, Piezas.Texto(11, FontWeights.Medium, Piezas.Gris, 80), 182, 10);
             tiempoDer.TextAlignment = TextAlignment.Right;
 
             // Centrados en X = 297
@@ -271,8 +271,8 @@ namespace CytaVo.Isla
             Piezas.Poner(h, new Rectangle { Width = 1, Height = 140, Fill = Piezas.Pincel(38, Colors.White) }, 452, 52);
             // Same here: the whole 22 px square takes the tap, not only the speaker outline.
             var botonVolumen = new Grid { Width = 22, Height = 22, Background = Brushes.Transparent };
-            volParlante = Piezas.Icono(Piezas.Parlante, Piezas.Ondas, BarrasAlto, Brushes.White, 2);
-            volMudo = Piezas.Icono(Piezas.Parlante, Piezas.Mudo, BarrasAlto, Piezas.Pincel(Piezas.Gris), 2);
+            volParlante = Piezas.Icono(Piezas.Parlante, Piezas.Ondas, 18, Brushes.White, 2);
+            volMudo = Piezas.Icono(Piezas.Parlante, Piezas.Mudo, 18, Piezas.Pincel(Piezas.Gris), 2);
             botonVolumen.Children.Add(volParlante);
             botonVolumen.Children.Add(volMudo);
             Piezas.Tocable(botonVolumen, null, 0, () => volumen.AlternarSilencio());
@@ -289,7 +289,7 @@ namespace CytaVo.Isla
             Piezas.Poner(fila, Piezas.Icono(
                 Piezas.SolCentro,
                 Piezas.SolRayos,
-                BarrasAlto, Brushes.White, 2), 2, 2);
+                18, Brushes.White, 2), 2, 2);
             deslizBrillo = Piezas.Poner(fila, new Deslizador(140), 30, 1);
             // The brightness setter takes a whole percentage, so the slider value is scaled and
             // rounded. For example, 0.456 gives 46. Math.Round rounds halves to even, so 0.125
@@ -299,24 +299,24 @@ namespace CytaVo.Isla
 
             proxEtiqueta = Piezas.Poner(h, Piezas.Texto(11, FontWeights.SemiBold, Piezas.Gris, 170), 468, 132);
             proxTitulo = Piezas.Poner(h, Piezas.Texto(13.5, FontWeights.SemiBold, Colors.White, 170), 468, 149);
-            proxHora = Piezas.Poner(h, Piezas.Texto(FiRadio, FontWeights.Normal, Piezas.Gris, 170), 468, 169);
+            proxHora = Piezas.Poner(h, Piezas.Texto(12, FontWeights.Normal, Piezas.Gris, 170), 468, 169);
 
         }
 
         // Temporizador: números grandes y chips de minutos
         private void ArmarTemporizador(Canvas h)
         {
-            var tit = Piezas.Poner(h, Piezas.Texto(FiRadio, FontWeights.SemiBold, Piezas.Gris, 200), 24, 50);
+            var tit = Piezas.Poner(h, Piezas.Texto(12, FontWeights.SemiBold, Piezas.Gris, 200), 24, 50);
             tit.Text = "Cuenta hacia atrás";
 
-            timerGrande = Piezas.Poner(h, Piezas.Texto(44, FontWeights.SemiBold, Colors.White, MuAncho), 22, 64);
+            timerGrande = Piezas.Poner(h, Piezas.Texto(44, FontWeights.SemiBold, Colors.White, 300), 22, 64);
 
             for (int i = 0; i < chips.Length; i++)
             {
                 // Each chip's handler keeps its own minute value. minutosChip must have at least
                 // as many entries as chips.
                 int minutos = minutosChip[i];
-                var t = new TextBlock { Text = minutos + " min", FontFamily = Piezas.Inter, FontSize = FiRadio, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+                var t = new TextBlock { Text = minutos + " min", FontFamily = Piezas.Inter, FontSize = 12, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 // Chips are 52 wide on a 58 px step, leaving a 6 px gap. Their x positions run 24,
                 // 82, 140 and so on.
                 chips[i] = Piezas.Poner(h, new Border { Width = 52, Height = 28, CornerRadius = new CornerRadius(14), Child = t }, 24 + i * 58, 124);
@@ -346,7 +346,7 @@ namespace CytaVo.Isla
         // Agenda: la semana de hoy, aviso de Google Calendar y los próximos eventos
         private void ArmarAgenda(Canvas h)
         {
-            mesCal = Piezas.Poner(h, Piezas.Texto(FiRadio, FontWeights.SemiBold, Piezas.Gris, 200), 26, 50);
+            mesCal = Piezas.Poner(h, Piezas.Texto(12, FontWeights.SemiBold, Piezas.Gris, 200), 26, 50);
 
             // Siete columnas de 42 px: letra, día, y un puntito. Hoy va encendido.
             for (int i = 0; i < 7; i++)
@@ -360,7 +360,7 @@ namespace CytaVo.Isla
                 diaHoy[i] = Piezas.Poner(h, new Ellipse { Width = 28, Height = 28, Fill = Piezas.Pincel(Piezas.Rojo) }, x + 6, 87);
                 diaNumero[i] = Piezas.Poner(h, Piezas.Texto(14, FontWeights.SemiBold, Colors.White, 40), x, 92);
                 diaNumero[i].TextAlignment = TextAlignment.Center;
-                diaPunto[i] = Piezas.Poner(h, new Ellipse { Width = 4, Height = 4, Fill = Piezas.Pincel(Piezas.Gris) }, x + BarrasAlto, 119);
+                diaPunto[i] = Piezas.Poner(h, new Ellipse { Width = 4, Height = 4, Fill = Piezas.Pincel(Piezas.Gris) }, x + 18, 119);
             }
 
             // Cada día se puede tocar: abre el editor con esa fecha ya puesta.
@@ -371,7 +371,7 @@ namespace CytaVo.Isla
                 int dia = i;
                 var celda = Piezas.Poner(h, new Border
                 {
-                    Width = 40, Height = 56, CornerRadius = new CornerRadius(FiRadio),
+                    Width = 40, Height = 56, CornerRadius = new CornerRadius(12),
                     Background = Brushes.Transparent, Cursor = Cursors.Hand
                 }, 22 + i * 42, 68);
                 // IsHitTestVisible is false because luz is added after celda and sits on top of
@@ -379,7 +379,7 @@ namespace CytaVo.Isla
                 // appeared, and the highlight would flicker.
                 var luz = new Border
                 {
-                    Width = 40, Height = 56, CornerRadius = new CornerRadius(FiRadio),
+                    Width = 40, Height = 56, CornerRadius = new CornerRadius(12),
                     Background = Piezas.Pincel(28, Colors.White),
                     Opacity = 0, IsHitTestVisible = false
                 };
@@ -406,7 +406,7 @@ namespace CytaVo.Isla
                 () => VentanaAjustes.Mostrar(this, 3)), 182, 166);
 
             Piezas.Poner(h, new Rectangle { Width = 1, Height = 150, Fill = Piezas.Pincel(38, Colors.White) }, 330, 50);
-            Piezas.Poner(h, Piezas.Texto(FiRadio, FontWeights.SemiBold, Piezas.Gris, 200), 348, 50).Text = "Próximos";
+            Piezas.Poner(h, Piezas.Texto(12, FontWeights.SemiBold, Piezas.Gris, 200), 348, 50).Text = "Próximos";
 
             // Cuatro filas deben entrar en los 150 de la agenda.
             for (int i = 0; i < 4; i++)
@@ -414,7 +414,7 @@ namespace CytaVo.Isla
                 // Each remove button needs its own row index, kept in f, for the same reason.
                 int f = i;
                 // Rows on a 30 px step start at 74, so the fourth starts at 164.
-                evHora4[i] = Piezas.Poner(h, Piezas.Texto(FiRadio, FontWeights.Medium, Piezas.Gris, 64), 348, 74 + i * 30);
+                evHora4[i] = Piezas.Poner(h, Piezas.Texto(12, FontWeights.Medium, Piezas.Gris, 64), 348, 74 + i * 30);
                 evTitulo4[i] = Piezas.Poner(h, Piezas.Texto(13, FontWeights.SemiBold, Colors.White, 196), 414, 73 + i * 30);
                 // Rows with no event have a null id, and tapping their button does nothing.
                 evQuitar[i] = BotonMini(Piezas.Cerrar, () => { if (evId[f] != null) calendario.QuitarLocal(evId[f]); });

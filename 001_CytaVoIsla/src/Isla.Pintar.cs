@@ -223,7 +223,7 @@ namespace CytaVo.Isla
                 nombre.Text = System.IO.Path.GetFileName(ruta);
                 nombre.TextAlignment = TextAlignment.Center;
                 nombre.TextWrapping = TextWrapping.Wrap;
-                nombre.MaxHeight = Fila;
+                nombre.MaxHeight = 32;
 
                 // ruta is declared inside the loop, so each card's buttons capture their own path.
                 Grid quitar = BotonMini(Piezas.Cerrar, () => { bandeja.Remove(ruta); GuardarBandeja(); PintarBandeja(); });

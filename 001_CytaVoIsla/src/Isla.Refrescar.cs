@@ -29,7 +29,7 @@ namespace CytaVo.Isla {
       info.TextAlignment = TextAlignment.Center;
       zonaVacia = h.Poner(vacio, 24, 50);
       // archivos guardados: un mosaico
-      mosaico = h.Poner(new Canvas { Width = 620, Height = 150 }, 20, BurAncho);
+      mosaico = h.Poner(new Canvas { Width = 620, Height = 150 }, 20, 46);
     }
 
     // Un solo cuadro que busca apps, archivos y calcula: al toque, como Spotlight.
@@ -37,7 +37,7 @@ namespace CytaVo.Isla {
       capaBuscar = NuevaCapa(BuAncho, VAlto, false);
       var c = capaBuscar.G;
       c.Poner(Piezas.Icono(null, Piezas.Lupa, 21, Piezas.Pincel(Piezas.Gris), 2.2),
-        22, BarrasAlto);
+        22, 18);
       pistaBuscar = c.Poner(Piezas.Texto(19, FontWeights.Normal, Color.FromRgb(0x63, 0x63, 0x66), 500), 56, 15);
       pistaBuscar.Text = "Buscar apps, archivos o hacer cuentas";
       cajaBuscar = c.Poner(new TextBox {

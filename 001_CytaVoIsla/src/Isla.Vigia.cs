@@ -43,7 +43,7 @@ namespace CytaVo.Isla
             TextOptions.SetTextRenderingMode(raiz, TextRenderingMode.Grayscale);
 
             todos.AddRange(new[] { ancho, alto, radio, artX, artY, artT, artR, barX, barY, barT, fArte, fBarras, burSep, fBurbuja });
-            burbuja.Effect = new DropShadowEffect { Color = Colors.Black, Direction = 270, ShadowDepth = 3, BlurRadius = Oreja, Opacity = 0.28 };
+            burbuja.Effect = new DropShadowEffect { Color = Colors.Black, Direction = 270, ShadowDepth = 3, BlurRadius = 10, Opacity = 0.28 };
             forma.Effect = sombra;
 
             // Children later in the list draw on top of earlier ones.
@@ -303,9 +303,9 @@ namespace CytaVo.Isla
                 else
                 {
                     if (encima) { encima = false; fueraDesde = ahora; }
-                    // Here MuAncho is a delay in milliseconds; mouse capture or a file drag keeps
+                    // It closes 300 ms after the cursor leaves; mouse capture or a file drag keeps
                     // the bubble open however long the cursor is outside.
-                    if (abierta && !enUso && (ahora - fueraDesde).TotalMilliseconds > MuAncho) abierta = false;
+                    if (abierta && !enUso && (ahora - fueraDesde).TotalMilliseconds > 300) abierta = false;
                 }
             }
 
@@ -569,10 +569,10 @@ namespace CytaVo.Isla
             {
                 case "cancion": w = 384; h = 70; r = 26; return;
                 case "volumen":
-                case "brillo": w = 360; h = AbRadio; r = 16; return;
-                case "carga": w = 340; h = AbRadio; r = 16; return;
-                case "chip": w = 380; h = AbRadio; r = 16; return;
-                case "aviso": w = VAlto; h = 80; r = 28; return;
+                case "brillo": w = 360; h = 38; r = 16; return;
+                case "carga": w = 340; h = 38; r = 16; return;
+                case "chip": w = 380; h = 38; r = 16; return;
+                case "aviso": w = 440; h = 80; r = 28; return;
                 case "evento": w = 420; h = 72; r = 26; return;
                 default: w = 380; h = 72; r = 26; return;
             }

@@ -386,9 +386,9 @@ partial class Isla : Window
         if (indicador == null) return;
         double n1 = rapidoEsDerecho ? indLento.Valor : indRapido.Valor;
         double n2 = rapidoEsDerecho ? indRapido.Valor : indLento.Valor;
-        // When the edges come closer than FiRadio (12), the pill is drawn as a 12-wide pill
-        // centred between them, so it never turns inside out.
-        if (n2 < n1 + FiRadio) { double centro = (n1 + n2) / 2; n1 = centro - 6; n2 = centro + 6; }
+        // When the edges come closer than 12, the pill is drawn as a 12-wide pill centred
+        // between them, so it never turns inside out.
+        if (n2 < n1 + 12) { double centro = (n1 + n2) / 2; n1 = centro - 6; n2 = centro + 6; }
         double ancho = n2 - n1;
         double estiron = Math.Max(0, ancho - TabAncho[pestana]);
         // Height shrinks 0.07 px for each pixel of stretch beyond the target tab's width, with a
@@ -401,9 +401,9 @@ partial class Isla : Window
         indicador.Width = ancho; indicador.Height = alturaExtra; indicador.CornerRadius = new CornerRadius(alturaExtra / 2);
         for (int i = 0; i < hojas.Length; i++) hojaMov[i].X = i == pestana ? hojaX.Valor : 0;
         // Blur grows with how far the sheet is from rest: a 23 px offset gives 0.5 and a radius of
-        // 5. It is capped at Oreja (10).
-        double movimiento = Math.Min(1, Math.Abs(hojaX.Valor) / BurAncho);
-        hojaBlur.Radius = movimiento * Oreja;
+        // 5. It is capped at 10.
+        double movimiento = Math.Min(1, Math.Abs(hojaX.Valor) / 46);
+        hojaBlur.Radius = movimiento * 10;
         // Only the current sheet gets the blur, and only above 2% movement, so a sheet at rest is
         // never left blurred.
         for (int i = 0; i < hojas.Length; i++) hojas[i].Effect = i == pestana && movimiento > 0.02 ? hojaBlur : null;
@@ -524,7 +524,7 @@ partial class Isla : Window
             luces[i].Data = path;
             // WPF dash lengths are multiples of StrokeThickness, hence the division. The gap is
             // longer than the whole outline, so only one streak is ever visible.
-            luces[i].StrokeDashArray = new DoubleCollection { luz / grosor, (longitud + BuAncho) / grosor };
+            luces[i].StrokeDashArray = new DoubleCollection { luz / grosor, (longitud + 600) / grosor };
             // A negative offset moves the dash forward along the path: the tail sits at inicio −
             // luz and the head at inicio.
             luces[i].StrokeDashOffset = -(inicio - luz) / grosor;

@@ -15,10 +15,9 @@ using Path = System.Windows.Shapes.Path;
 namespace CytaVo.IslaInstalador {
     class Ventana : Window {
         /// <summary>
-        /// Cx is half of An. Oreja is the ear radius and is also used as the largest blur and the
-        /// glyph size of the window buttons.
+        /// Cx is the horizontal centre and Oreja the ear radius of the island.
         /// </summary>
-        const double An = 760, Al = 520, Cx = 380, Oreja = 10;
+        const double An = 760, Al = 520, Cx = An / 2, Oreja = 10;
         static readonly Color Azul = Color.FromRgb(10, 132, 255);
         static readonly Color Verde = Color.FromRgb(48, 209, 88);
         static readonly Color Gris = Color.FromRgb(152, 152, 157);
@@ -108,12 +107,12 @@ namespace CytaVo.IslaInstalador {
 
             // Un resplandor azul en medio, detrás de todo.
             var resplandor = new Ellipse {
-                Width = Al, Height = 260,
+                Width = 520, Height = 260,
                 Fill = new RadialGradientBrush(Color.FromArgb(48, 10, 132, 255), Color.FromArgb(0, 10, 132, 255)),
                 IsHitTestVisible = false,
             };
-            // x = 120 and width Al = 520, so the glow is centred on Cx (120 + 260 = 380).
-            Poner(lienzo, resplandor, 380 - 260, 110);
+            // Half of its 520 px width to the left of Cx, so the glow is centred on Cx.
+            Poner(lienzo, resplandor, Cx - 260, 110);
 
             ArmarIsla(); ArmarInicio(); ArmarProgreso(); ArmarFinal();
             Poner(lienzo, BotonesVentana(), An - 92, 0);
@@ -179,8 +178,8 @@ namespace CytaVo.IslaInstalador {
                 Background = new LinearGradientBrush(Color.FromRgb(30, 161, 255), Color.FromRgb(10, 111, 232), 90),
                 Child = Icono("M4,6.5 H20 V17.5 H4 Z M4,7 L12,13 L20,7", 22, Brushes.White),
             }, Cx - 174, 13);
-            Poner(correo, Texto("Correo nuevo", 11.5, FontWeights.Medium, Gris, Cx - 100, TextAlignment.Left), Cx - 122, 13);
-            Poner(correo, Texto("Tu isla ya está lista", 14, FontWeights.SemiBold, Colors.White, Cx - 100, TextAlignment.Left), Cx - 122, 30);
+            Poner(correo, Texto("Correo nuevo", 11.5, FontWeights.Medium, Gris, 280, TextAlignment.Left), Cx - 122, 13);
+            Poner(correo, Texto("Tu isla ya está lista", 14, FontWeights.SemiBold, Colors.White, 280, TextAlignment.Left), Cx - 122, 30);
 
             // La música: carátula, título, la barrita de progreso y los botones.
             var musica = escenas[3];
@@ -229,8 +228,8 @@ namespace CytaVo.IslaInstalador {
                 // The music scene (3) stays for 3 s, and the others for 2.4 s.
                 proximoCambio = reloj + (escena == 3 ? 3.0 : 2.4);
                 // These arrays are indexed by escena and give width, height and radius for scenes
-                // 0 to 3. The mail scene is Cx (380) wide.
-                var a = new[] { 250.0, 300, Cx, 460 }; var al = new[] { 32.0, 32, 66, 120 }; var r = new[] { 12.0, 12, 26, 34 };
+                // 0 to 3. The mail scene is 380 wide.
+                var a = new[] { 250.0, 300, 380, 460 }; var al = new[] { 32.0, 32, 66, 120 }; var r = new[] { 12.0, 12, 26, 34 };
                 iAncho.Meta = a[escena]; iAlto.Meta = al[escena]; iRadio.Meta = r[escena];
                 for (int k = 0; k < 4; k++) fEscena[k].Meta = k == escena ? 1 : 0;
             }
@@ -274,9 +273,9 @@ namespace CytaVo.IslaInstalador {
                 // spring is well on its way.
                 double op = Math.Max(0, Math.Min(1, (fEscena[k].Valor - 0.35) / 0.65));
                 escenas[k].Opacity = op;
-                // The blur grows to Oreja (10 px) as the scene fades out. It is taken off at
-                // either end so scenes at rest carry no effect.
-                escenas[k].Effect = op > 0.01 && op < 0.99 ? new BlurEffect { Radius = (1 - op) * Oreja } : null;
+                // The blur grows to 10 px as the scene fades out. It is taken off at either end
+                // so scenes at rest carry no effect.
+                escenas[k].Effect = op > 0.01 && op < 0.99 ? new BlurEffect { Radius = (1 - op) * 10 } : null;
             }
         }
 
@@ -406,14 +405,14 @@ namespace CytaVo.IslaInstalador {
             pasoTexto = Poner(progreso, Texto("", 14, FontWeights.Medium, Color.FromRgb(229, 229, 234), An, TextAlignment.Center), 0, y);
 
             Poner(progreso, new Border {
-                Width = Cx, Height = 6, CornerRadius = new CornerRadius(3),
+                Width = 380, Height = 6, CornerRadius = new CornerRadius(3),
                 Background = new SolidColorBrush(Color.FromArgb(48, 255, 255, 255)),
-            }, (An - Cx) / 2, y + 34);
-            // The bar starts at width 0 and grows up to Cx (380 px), centred at x = 190.
+            }, (An - 380) / 2, y + 34);
+            // The bar starts at width 0 and grows up to 380 px, centred at x = 190.
             barra = Poner(progreso, new Border {
                 Width = 0, Height = 6, CornerRadius = new CornerRadius(3),
                 Background = new LinearGradientBrush(Color.FromRgb(10, 132, 255), Color.FromRgb(90, 200, 250), 0),
-            }, (An - Cx) / 2, y + 34);
+            }, (An - 380) / 2, y + 34);
         }
 
         /// <summary>La última: la marca verde, lo que ha pasado y el botón para cerrar.</summary>
@@ -443,7 +442,7 @@ namespace CytaVo.IslaInstalador {
             Action<string, double> avance = (texto, f) => Dispatcher.BeginInvoke(new Action(() => {
                 pasoTexto.Text = texto;
                 barra.BeginAnimation(WidthProperty,
-                    new DoubleAnimation(Cx * f, TimeSpan.FromMilliseconds(350)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
+                    new DoubleAnimation(380 * f, TimeSpan.FromMilliseconds(350)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
             }));
 
             // El trabajo corre en otro hilo para no congelar la ventana.
@@ -516,7 +515,7 @@ namespace CytaVo.IslaInstalador {
                 Data = Geometry.Parse(simbolo),
                 Stroke = new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)),
                 StrokeThickness = cerrar ? 1.1 : 1,
-                Width = Oreja, Height = Oreja,
+                Width = 10, Height = 10,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             };
             // Aliased edges keep the thin horizontal stroke sharp.
