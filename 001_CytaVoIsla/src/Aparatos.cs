@@ -44,14 +44,14 @@ namespace CytaVo.Isla
                     lock (nombres)
                     {
                         // @critico: vigia manda updates repetidos, solo deja pasar los cambios reales de conexion
-                        bool como;
-                        // an id not seen before leaves como false, so only a first report of
+                        bool antes;
+                        // an id not seen before leaves antes false, so only a first report of
                         // connected counts as a change
-                        conectados.TryGetValue(u.Id, out como);
+                        conectados.TryGetValue(u.Id, out antes);
                         conectados[u.Id] = c;
                         // this return leaves the whole handler, so devices without a stored name
                         // never raise Cambio
-                        if (como == c || !nombres.TryGetValue(u.Id, out n)) return;
+                        if (antes == c || !nombres.TryGetValue(u.Id, out n)) return;
                     }
                     // a local copy keeps the handler from going null between the check and the
                     // call

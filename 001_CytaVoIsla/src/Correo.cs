@@ -368,8 +368,8 @@ namespace CytaVo.Isla
             // DONE ends IDLE. Lines up to the tagged reply are drained so the next command does
             // not read them as its own.
             Escribir("DONE");
-            string fin2;
-            do { fin2 = Linea(); } while (!fin2.StartsWith(mia + " "));
+            string cierre;
+            do { cierre = Linea(); } while (!cierre.StartsWith(mia + " "));
         }
 
         // ------------------------------------------------------------------

@@ -105,8 +105,8 @@ namespace CytaVo.Isla
                 SIZE s = new SIZE { cx = tam, cy = tam };
                 // With PreserveSig the HRESULT comes back as is; only 0 counts as success. Flags 0
                 // asks for the default image.
-                bool dios = factory.GetImage(s, 0, out hbm) == 0;
-                if (dios && hbm != IntPtr.Zero)
+                bool bien = factory.GetImage(s, 0, out hbm) == 0;
+                if (bien && hbm != IntPtr.Zero)
                 {
                     try
                     {

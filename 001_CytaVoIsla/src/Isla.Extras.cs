@@ -39,7 +39,7 @@ namespace CytaVo.Isla
             return largo;
         }
 
-        public static ImageSource LogoCompleto { get { return Lobo(); } }
+        public static ImageSource LogoCompleto { get { return Logo(); } }
 
         // El texto del logo (null si no se puede leer).
         public static ImageSource LogoTexto(bool fondoOscuro)
@@ -151,7 +151,7 @@ namespace CytaVo.Isla
 
         void ArmarCabecera(Canvas g)
         {
-            var logo = new Image { Source = Lobo(), Height = 8, Width = 8 * LogoProporcion, Stretch = Stretch.Uniform, IsHitTestVisible = false };
+            var logo = new Image { Source = Logo(), Height = 8, Width = 8 * LogoProporcion, Stretch = Stretch.Uniform, IsHitTestVisible = false };
             RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
             Piezas.Poner(g, logo, 15, 18);
 

@@ -91,17 +91,17 @@ namespace CytaVo.Isla
             // 5) Evento de agenda
             capaEvento = NuevaCapa(420, 72, false);
             var fecha = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(9), Background = blanco };
-            var lapiz = new Canvas { Width = 40, Height = 40 };
+            var pagina = new Canvas { Width = 40, Height = 40 };
             // Only the top corners are rounded, so the band's bottom edge meets the white day area
             // squarely.
-            lapiz.Children.Add(new Border { Width = 40, Height = 13, CornerRadius = new CornerRadius(9, 9, 0, 0), Background = Piezas.Pincel(Piezas.Rojo) });
-            eventoMes = Piezas.Poner(lapiz, Piezas.Texto(8, FontWeights.Bold, Colors.White, 40), 0, 1.5);
+            pagina.Children.Add(new Border { Width = 40, Height = 13, CornerRadius = new CornerRadius(9, 9, 0, 0), Background = Piezas.Pincel(Piezas.Rojo) });
+            eventoMes = Piezas.Poner(pagina, Piezas.Texto(8, FontWeights.Bold, Colors.White, 40), 0, 1.5);
             eventoMes.TextAlignment = TextAlignment.Center;
-            eventoDia = Piezas.Poner(lapiz, Piezas.Texto(17, FontWeights.SemiBold, Colors.Black, 40), 0, 14);
+            eventoDia = Piezas.Poner(pagina, Piezas.Texto(17, FontWeights.SemiBold, Colors.Black, 40), 0, 14);
             eventoDia.TextAlignment = TextAlignment.Center;
             // A Border does not clip its child to its rounded corners. That is why the red band
             // sets its own top radii of 9, to match the card.
-            fecha.Child = lapiz;
+            fecha.Child = pagina;
             Piezas.Poner(capaEvento.G, fecha, 16, 16);
             eventoCuando = Piezas.Poner(capaEvento.G, Piezas.Texto(12.5, FontWeights.Medium, Piezas.Gris, 320), 68, 15);
             eventoTitulo = Piezas.Poner(capaEvento.G, Piezas.Texto(15, FontWeights.SemiBold, Colors.White, 330), 68, 34);
@@ -414,8 +414,8 @@ namespace CytaVo.Isla
                 // Each remove button needs its own row index, kept in f, for the same reason.
                 int f = i;
                 // Rows on a 30 px step start at 74, so the fourth starts at 164.
-                evHora4[i] = Piezas.Poner(h, Piezas.Texto(12, FontWeights.Medium, Piezas.Gris, 64), 348, 74 + i * 30);
-                evTitulo4[i] = Piezas.Poner(h, Piezas.Texto(13, FontWeights.SemiBold, Colors.White, 196), 414, 73 + i * 30);
+                evHora[i] = Piezas.Poner(h, Piezas.Texto(12, FontWeights.Medium, Piezas.Gris, 64), 348, 74 + i * 30);
+                evTitulo[i] = Piezas.Poner(h, Piezas.Texto(13, FontWeights.SemiBold, Colors.White, 196), 414, 73 + i * 30);
                 // Rows with no event have a null id, and tapping their button does nothing.
                 evQuitar[i] = BotonMini(Piezas.Cerrar, () => { if (evId[f] != null) calendario.QuitarLocal(evId[f]); });
                 Piezas.Poner(h, evQuitar[i], 614, 70 + i * 30);

@@ -394,10 +394,10 @@ namespace CytaVo.Isla
             Foto(dir, "01-reposo", () => { }, 2.0);
 
             Foto(dir, "02-con-musica", () => {
-                EstadoMusica estado0 = new EstadoMusica { Hay = true, Sonando = true, Titulo = "Canción de prueba con un nombre largo", Artista = "Artista de prueba", App = "Spotify",
+                EstadoMusica prueba = new EstadoMusica { Hay = true, Sonando = true, Titulo = "Canción de prueba con un nombre largo", Artista = "Artista de prueba", App = "Spotify",
                     Duracion = TimeSpan.FromSeconds(240), Posicion = TimeSpan.FromSeconds(83), Medida = DateTime.UtcNow, Caratula = CaratulaDePrueba() };
-                PonerCaratula(estado0.Caratula);
-                estado = estado0; ultimaVezSonando = DateTime.UtcNow;
+                PonerCaratula(prueba.Caratula);
+                estado = prueba; ultimaVezSonando = DateTime.UtcNow;
                 Refrescar();
             }, 2.0);
 

@@ -318,15 +318,15 @@ namespace CytaVo.Isla {
       bool conectado = calendario.Conectado;
       for (int i = 0; i < 4; i++) {
         bool hay = i < futuros.Count;
-        evHora4[i].Visibility = evTitulo4[i].Visibility = hay ? Visibility.Visible : Visibility.Hidden;
+        evHora[i].Visibility = evTitulo[i].Visibility = hay ? Visibility.Visible : Visibility.Hidden;
         evQuitar[i].Visibility = hay && futuros[i].Local ? Visibility.Visible : Visibility.Hidden;
         evId[i] = hay && futuros[i].Local ? futuros[i].Id : null;
         if (hay) {
           Evento e = futuros[i];
-          evHora4[i].Text = e.TodoElDia
+          evHora[i].Text = e.TodoElDia
             ? (e.Inicio.Date == hoy ? "Hoy" : e.Inicio.ToString("ddd d", Es))
             : (e.Inicio.Date == hoy ? e.Inicio.ToString("H:mm", Es) : e.Inicio.ToString("ddd H:mm", Es));
-          evTitulo4[i].Text = e.Titulo;
+          evTitulo[i].Text = e.Titulo;
         }
       }
       avisoCal.Visibility = futuros.Count > 0 ? Visibility.Hidden : Visibility.Visible;
@@ -377,14 +377,14 @@ namespace CytaVo.Isla {
       int anterior = pestana; pestana = n;
       MoverIndicador(anterior, n, capaBuscar != null);
       for (int i = 0; i < pestanas.Length; i++) {
-        bool primera = i == n;
-        ((TextBlock)pestanas[i].Child).Foreground = primera ? Brushes.White : Piezas.Pincel(Piezas.Gris);
+        bool elegida = i == n;
+        ((TextBlock)pestanas[i].Child).Foreground = elegida ? Brushes.White : Piezas.Pincel(Piezas.Gris);
         // Only the visible sheet takes the mouse, so faded ones don't catch clicks.
-        hojas[i].IsHitTestVisible = primera;
-        var desvanece = new DoubleAnimation(primera ? 1 : 0, TimeSpan.FromMilliseconds(primera ? 260 : 120));
+        hojas[i].IsHitTestVisible = elegida;
+        var desvanece = new DoubleAnimation(elegida ? 1 : 0, TimeSpan.FromMilliseconds(elegida ? 260 : 120));
         // Removing the animation first is needed; otherwise it would keep overriding the directly
         // set opacity.
-        if (modoFotos) { hojas[i].BeginAnimation(OpacityProperty, null); hojas[i].Opacity = primera ? 1 : 0; }
+        if (modoFotos) { hojas[i].BeginAnimation(OpacityProperty, null); hojas[i].Opacity = elegida ? 1 : 0; }
         else hojas[i].BeginAnimation(OpacityProperty, desvanece);
       }
       if (n == 2 && !modoFotos) calendario.Revisar(false);

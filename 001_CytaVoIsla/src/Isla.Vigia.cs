@@ -145,9 +145,9 @@ namespace CytaVo.Isla
 
             // A 40 ms tick gives 25 ticks per second, which is why VigilarAdentro runs CadaSegundo
             // on every 25th tick and volumen.Revisar on every 100th, about every four seconds.
-            var men = new DispatcherTimer(DispatcherPriority.Input) { Interval = TimeSpan.FromMilliseconds(40) };
-            men.Tick += (s, e) => Vigilar();
-            men.Start();
+            var vigia = new DispatcherTimer(DispatcherPriority.Input) { Interval = TimeSpan.FromMilliseconds(40) };
+            vigia.Tick += (s, e) => Vigilar();
+            vigia.Start();
         }
 
         // Que la isla no active su ventana es lo que deja escribir y mover el ratón
@@ -215,18 +215,18 @@ namespace CytaVo.Isla
         {
             if (!franjaPuesta) return;
             var src = PresentationSource.FromVisual(this);
-            double punto = src != null && src.CompositionTarget != null ? src.CompositionTarget.TransformToDevice.M22 : 1;
+            double escala = src != null && src.CompositionTarget != null ? src.CompositionTarget.TransformToDevice.M22 : 1;
             var mi = new MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(MONITORINFO)) };
             if (!GetMonitorInfo(MonitorFromWindow(miVentana, 1 /*MONITOR_DEFAULTTOPRIMARY*/), ref mi)) return;
-            // The strip height in physical pixels; if Fila were 36 at a scale of 1.5, aseg would
-            // be 54.
-            int aseg = (int)Math.Ceiling(Fila * punto);   // el alto en píxeles físicos: Fila está en puntos del escritorio
+            // The strip height in physical pixels; if Fila were 36 at a scale of 1.5, altoFisico
+            // would be 54.
+            int altoFisico = (int)Math.Ceiling(Fila * escala);   // el alto en píxeles físicos: Fila está en puntos del escritorio
             var ab = DatosFranja();
-            ab.rc = new RECT { Left = mi.rcMonitor.Left, Top = mi.rcMonitor.Top, Right = mi.rcMonitor.Right, Bottom = mi.rcMonitor.Top + aseg };
+            ab.rc = new RECT { Left = mi.rcMonitor.Left, Top = mi.rcMonitor.Top, Right = mi.rcMonitor.Right, Bottom = mi.rcMonitor.Top + altoFisico };
             SHAppBarMessage(ABM_QUERYPOS, ref ab);
             // ABM_QUERYPOS may move the top edge, so the bottom is set again from the new top to
-            // keep the height at aseg.
-            ab.rc.Bottom = ab.rc.Top + aseg;   // el sistema pudo mover el borde de arriba
+            // keep the height at altoFisico.
+            ab.rc.Bottom = ab.rc.Top + altoFisico;   // el sistema pudo mover el borde de arriba
             SHAppBarMessage(ABM_SETPOS, ref ab);
         }
 

@@ -217,7 +217,6 @@ partial class Isla : Window
     private TextBlock? textoIniciar;
     private readonly TextBlock[] diaLetra = new TextBlock[7], diaNumero = new TextBlock[7];
     private readonly Ellipse[] diaHoy = new Ellipse[7], diaPunto = new Ellipse[7];
-    private readonly TextBlock[] evHora, evTitulo;
     private readonly List<string> bandeja = new List<string>();
     private Canvas? mosaico;
     private Rectangle? zona;
@@ -239,7 +238,7 @@ partial class Isla : Window
     private List<Resultado> resultados = new List<Resultado>();
     private int seleccion = 0;
     private readonly FrameworkElement[] evQuitar = new FrameworkElement[4];
-    private readonly TextBlock[] evHora4 = new TextBlock[4], evTitulo4 = new TextBlock[4];
+    private readonly TextBlock[] evHora = new TextBlock[4], evTitulo = new TextBlock[4];
     private readonly string[] evId = new string[4];
 
     // Win32: el atajo de teclado, el estilo de la ventana, los mensajes que llegan y la franja.
@@ -394,11 +393,11 @@ partial class Isla : Window
         // Height shrinks 0.07 px for each pixel of stretch beyond the target tab's width, with a
         // floor of 17. With Fila 32 the base is 26, a 60 px stretch gives 21.8, and the floor is
         // reached at about 129 px.
-        double alturaExtra = Math.Max(17, (Fila - 6) - estiron * 0.07);
+        double altura = Math.Max(17, (Fila - 6) - estiron * 0.07);
         Canvas.SetLeft(indicador, n1);
         // Keeps the thinner pill vertically centred in the 26 px slot that starts at y 9.
-        Canvas.SetTop(indicador, 9 + ((Fila - 6) - alturaExtra) / 2);
-        indicador.Width = ancho; indicador.Height = alturaExtra; indicador.CornerRadius = new CornerRadius(alturaExtra / 2);
+        Canvas.SetTop(indicador, 9 + ((Fila - 6) - altura) / 2);
+        indicador.Width = ancho; indicador.Height = altura; indicador.CornerRadius = new CornerRadius(altura / 2);
         for (int i = 0; i < hojas.Length; i++) hojaMov[i].X = i == pestana ? hojaX.Valor : 0;
         // Blur grows with how far the sheet is from rest: a 23 px offset gives 0.5 and a radius of
         // 5. It is capped at 10.
@@ -411,13 +410,13 @@ partial class Isla : Window
 
     private void ArmarLogo()
     {
-        logo = new Image { Height = LogoAlto, Width = LogoAlto * LogoProporcion, Stretch = Stretch.Uniform, IsHitTestVisible = false, Source = Lobo() };
+        logo = new Image { Height = LogoAlto, Width = LogoAlto * LogoProporcion, Stretch = Stretch.Uniform, IsHitTestVisible = false, Source = Logo() };
         RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
         capa.Children.Add(logo);
         todos.Add(fLogo);
     }
 
-    private static System.Windows.Media.ImageSource? Lobo()
+    private static System.Windows.Media.ImageSource? Logo()
     {
         try
         {

@@ -178,10 +178,10 @@ namespace CytaVo.Isla
             // Título elegante: el ejecutable limpio y con mayúscula inicial
             string x = id;
             // An id such as "Pkg!App" becomes "App", and "C:\dir\foo.exe" becomes "Foo".
-            int arroba = x.LastIndexOf('!');
-            if (arroba >= 0) x = x.Substring(arroba + 1);
-            arroba = x.LastIndexOf('\\');
-            if (arroba >= 0) x = x.Substring(arroba + 1);
+            int corte = x.LastIndexOf('!');
+            if (corte >= 0) x = x.Substring(corte + 1);
+            corte = x.LastIndexOf('\\');
+            if (corte >= 0) x = x.Substring(corte + 1);
             if (x.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) x = x.Substring(0, x.Length - 4);
             if (x.Length > 0) x = char.ToUpper(x[0]) + x.Substring(1);
             return x;

@@ -140,21 +140,21 @@ namespace CytaVo.IslaInstalador {
             }
 
             // Reposo: la hora, el logo y el tiempo.
-            var cero = escenas[0];
+            var reposo = escenas[0];
             // The time is written once, when the island is built, and does not change afterwards.
-            Poner(cero, Texto(DateTime.Now.ToString("H:mm"), 13, FontWeights.SemiBold, Colors.White, 60,
+            Poner(reposo, Texto(DateTime.Now.ToString("H:mm"), 13, FontWeights.SemiBold, Colors.White, 60,
                 TextAlignment.Left), Cx - 109, 8);
             // El logo se decodifica a 60 px para que quede nítido a 12.
             var logo = new Image { Source = Imagen("logo-inerte.png", 60), Height = 12,
                 Stretch = Stretch.Uniform };
             RenderOptions.SetBitmapScalingMode(logo, BitmapScalingMode.HighQuality);
-            Poner(cero, logo, 341, 10);
-            Poner(cero, Icono("M7,18.5 H17.5 A4,4 0 0 0 17.5,10.5 A5.5,5.5 0 0 0 7,10 A4.3,4.3 0 0 0 7,18.5 Z", 15, Brushes.White), 449, 8.5);
-            Poner(cero, Texto("18°", 13, FontWeights.SemiBold, Colors.White, 30, TextAlignment.Left), 468, 8);
+            Poner(reposo, logo, 341, 10);
+            Poner(reposo, Icono("M7,18.5 H17.5 A4,4 0 0 0 17.5,10.5 A5.5,5.5 0 0 0 7,10 A4.3,4.3 0 0 0 7,18.5 Z", 15, Brushes.White), 449, 8.5);
+            Poner(reposo, Texto("18°", 13, FontWeights.SemiBold, Colors.White, 30, TextAlignment.Left), 468, 8);
 
             // La música sonando: la carátula pequeña y el canal de audio.
-            var medalla = escenas[1];
-            Poner(medalla, new Border {
+            var sonando = escenas[1];
+            Poner(sonando, new Border {
                 Width = 22, Height = 22, CornerRadius = new CornerRadius(6),
                 Background = new LinearGradientBrush(Color.FromRgb(255, 122, 47), Color.FromRgb(216, 27, 96), 45),
             }, Cx - 138, 5);
@@ -169,7 +169,7 @@ namespace CytaVo.IslaInstalador {
                 Canvas.SetLeft(palos[k], k * 5);
                 canal.Children.Add(palos[k]);
             }
-            Poner(medalla, canal, Cx + 115, 7);
+            Poner(sonando, canal, Cx + 115, 7);
 
             // El correo.
             var correo = escenas[2];
@@ -418,14 +418,14 @@ namespace CytaVo.IslaInstalador {
         /// <summary>La última: la marca verde, lo que ha pasado y el botón para cerrar.</summary>
         private void ArmarFinal() {
             Poner(lienzo, final, 0, 0);
-            const double x = 342;
+            const double y = 342;
 
             var marca = new Grid { Width = 46, Height = 46 };
             marca.Children.Add(new Ellipse { Fill = new SolidColorBrush(Verde) });
             marca.Children.Add(Icono(null, 24, Brushes.White, false, "M5,12.5 L10,17.5 L19,7"));
-            Poner(final, marca, (An - 46) / 2, x);
-            finalTitulo = Poner(final, Texto("", 17, FontWeights.SemiBold, Colors.White, An, TextAlignment.Center), 0, x + 54);
-            finalTexto = Poner(final, Texto("", 12.5, FontWeights.Normal, Gris, 600, TextAlignment.Center), (An - 600) / 2, x + 82);
+            Poner(final, marca, (An - 46) / 2, y);
+            finalTitulo = Poner(final, Texto("", 17, FontWeights.SemiBold, Colors.White, An, TextAlignment.Center), 0, y + 54);
+            finalTexto = Poner(final, Texto("", 12.5, FontWeights.Normal, Gris, 600, TextAlignment.Center), (An - 600) / 2, y + 82);
             finalTexto.TextWrapping = TextWrapping.Wrap;
             Poner(final, Pastilla("Listo", 150, 40, Color.FromRgb(58, 58, 60), Close), (An - 150) / 2, 100 + 366);
         }
