@@ -690,8 +690,7 @@ internal partial class Isla : Window
         // to open the link instead.
         if (Puente.Instalado)
         {
-            string url = t;
-            Alertar(new Alerta { Tipo = "chip", Icono = IcEnlace, ColorIcono = Piezas.Azul, Izq = "Enlace copiado", Der = "Tocar para abrir", Accion = () => Puente.Abrir(miVentana, url) });
+            Alertar(new Alerta { Tipo = "chip", Icono = IcEnlace, ColorIcono = Piezas.Azul, Izq = "Enlace copiado", Der = "Tocar para abrir", Accion = () => Puente.Abrir(miVentana, t) });
         }
     }
 

@@ -353,8 +353,8 @@ namespace CytaVo.Isla
             var ic = Piezas.Icono(null, clima.Icono, 17, Brushes.White, 1.8);
             // A WPF element can have only one parent. The path is detached from its Viewbox first,
             // since reparenting it while still attached throws.
-            var ruta = ((Viewbox)ic).Child;
-            ((Viewbox)ic).Child = null;
+            var ruta = ic.Child;
+            ic.Child = null;
             iconoClima.Child = ruta;
             textoClima.Text = Math.Round(clima.Temp) + "°";
             RefrescarReposo();

@@ -109,7 +109,7 @@ namespace CytaVo.Isla
                         // UniformToFill crops the logo to fill the square instead of leaving empty
                         // bands.
                         avisoLogo.Background = logo != null
-                            ? (Brush)new ImageBrush(logo) { Stretch = Stretch.UniformToFill }
+                            ? new ImageBrush(logo) { Stretch = Stretch.UniformToFill }
                             : Piezas.Pincel(Piezas.Gris2);
                     }
                     break;
@@ -371,7 +371,6 @@ namespace CytaVo.Isla
 
         public void SacarFotos(string dir)
         {
-            IntPtr nav = default(IntPtr);
             System.IO.Directory.CreateDirectory(dir);
             // Un fondo liso y claro quita el contraste con el buscador oscuro y los
             // hace parecer transparentes. Un degradado de colores deja ver dónde
@@ -510,7 +509,7 @@ namespace CytaVo.Isla
             // ----- lo que llega del navegador remoto -----
             // Estos datos son los mismos que manda el navegador por el canal. La isla
             // no decide nada de eso: solo lo pinta.
-            nav = new IntPtr(7);
+            IntPtr nav = new IntPtr(7);
             // Single quotes are turned into double quotes so the JSON can be written inline. Any
             // apostrophe in a text would be turned too.
             Func<string, Dictionary<string, object>> M = (j) =>

@@ -177,8 +177,7 @@ namespace CytaVo.Isla
                 var mens = Puente.Leer(w, l);
                 if (mens != null)
                 {
-                    IntPtr desde = w;
-                    Dispatcher.BeginInvoke(new Action(() => DelNavegador(desde, mens)));
+                    Dispatcher.BeginInvoke(new Action(() => DelNavegador(w, mens)));
                     hecho = true;
                     return new IntPtr(1);
                 }

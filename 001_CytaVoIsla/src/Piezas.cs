@@ -241,7 +241,7 @@ namespace CytaVo.Isla
             // elastic bounce, so the size briefly overshoots 1.
             var anim = new DoubleAnimation(a, TimeSpan.FromMilliseconds(a < 1 ? 110 : 420));
             anim.EasingFunction = a < 1
-                ? (IEasingFunction)new QuadraticEase()
+                ? new QuadraticEase()
                 : new ElasticEase { Oscillations = 1, Springiness = 6 };
             // One animation instance drives both axes so they stay in step.
             t.BeginAnimation(ScaleTransform.ScaleXProperty, anim);
