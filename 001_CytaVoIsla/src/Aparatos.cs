@@ -14,7 +14,7 @@ namespace CytaVo.Isla
         Dictionary<string, string> nombres = new Dictionary<string, string>();
         Dictionary<string, bool> conectados = new Dictionary<string, bool>();
 
-        // @evento / cuando algun aparato de bluetooth se une o se va de acopla
+        // cuando algun aparato de bluetooth se une o se va de acopla
         public event Action<string, bool> Cambio;
 
         public void Iniciar()
@@ -27,7 +27,7 @@ namespace CytaVo.Isla
                 vigia = DeviceInformation.CreateWatcher(filtro, pedir, DeviceInformationKind.AssociationEndpoint);
                 vigia.Added += (s, d) =>
                 {
-                    // @critico: los eventos del vigia llegan en hilos de Windows, por eso el lock
+                    // los eventos del vigia llegan en hilos de Windows, por eso el lock
                     lock (nombres)
                     {
                         nombres[d.Id] = d.Name;
@@ -43,7 +43,7 @@ namespace CytaVo.Isla
                     string n;
                     lock (nombres)
                     {
-                        // @critico: vigia manda updates repetidos, solo deja pasar los cambios reales de conexion
+                        // vigia manda updates repetidos, solo deja pasar los cambios reales de conexion
                         bool antes;
                         // an id not seen before leaves antes false, so only a first report of
                         // connected counts as a change

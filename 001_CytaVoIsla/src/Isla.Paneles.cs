@@ -20,7 +20,7 @@ namespace CytaVo.Isla
         {
             var blanco = Brushes.White;
 
-            // 1) Cuenta atrás
+            // Cuenta atrás
             capaTimer = NuevaCapa(MuAncho, Fila, true);
             Piezas.Poner(capaTimer.G, Anillo(20, out arcoTimer), FiRadio, 6);
             timerCompacto = Piezas.Texto(13.5, FontWeights.SemiBold, Piezas.Naranja, 70);
@@ -28,11 +28,11 @@ namespace CytaVo.Isla
             Canvas.SetRight(timerCompacto, 14); Canvas.SetTop(timerCompacto, 7);
             capaTimer.G.Children.Add(timerCompacto);
 
-            // 2) Notificación de burbuja
+            // Notificación de burbuja
             anilloBurbuja = Anillo(20, out arcoBurbuja);
             Piezas.Poner(capaBurbuja, anilloBurbuja, 0, 6);
 
-            // 3) Canción
+            // Canción
             capaCancion = NuevaCapa(384, 70, false);
             tituloV = Piezas.Poner(capaCancion.G, Piezas.Texto(14, FontWeights.SemiBold, Colors.White, 250), 68, 15);
             artistaV = Piezas.Poner(capaCancion.G, Piezas.Texto(12.5, FontWeights.Normal, Piezas.Gris, 250), 68, 35);
@@ -55,7 +55,7 @@ namespace CytaVo.Isla
             hudValor = Piezas.Poner(capaHud.G, Piezas.Texto(13, FontWeights.SemiBold, Colors.White, 44), 300, 10);
             hudValor.TextAlignment = TextAlignment.Right;
 
-            // 3) Cargador
+            // Cargador
             capaCarga = NuevaCapa(340, 38, false);
             cargaRayo = Piezas.Poner(capaCarga.G, Piezas.Icono(
                 Piezas.Rayo, null,
@@ -65,7 +65,7 @@ namespace CytaVo.Isla
             cargaPorc.TextAlignment = TextAlignment.Right;
             Piezas.Poner(capaCarga.G, Piezas.Pila(out cargaPila), 292, 12.5);
 
-            // 4) Aviso instalado
+            // Aviso instalado
             capaAviso = NuevaCapa(440, 80, false);
             avisoLogo = Piezas.Poner(capaAviso.G, new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(11), Background = Piezas.Pincel(Piezas.Gris2) }, 16, 18);
             avisoApp = Piezas.Poner(capaAviso.G, Piezas.Texto(11.5, FontWeights.Medium, Piezas.Gris, 340), 72, 13);
@@ -88,7 +88,7 @@ namespace CytaVo.Isla
             // taps would register only on the text and the logo.
             capaAviso.G.Background = Brushes.Transparent;
 
-            // 5) Evento de agenda
+            // Evento de agenda
             capaEvento = NuevaCapa(420, 72, false);
             var fecha = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(9), Background = blanco };
             var pagina = new Canvas { Width = 40, Height = 40 };
@@ -109,7 +109,7 @@ namespace CytaVo.Isla
             // Transparent so a tap anywhere on the card closes the alert, not only on the text.
             capaEvento.G.Background = Brushes.Transparent;
 
-            // 6) Temporizador cumplido
+            // Temporizador cumplido
             capaTiempo = NuevaCapa(380, 72, false);
             Piezas.Poner(capaTiempo.G, Anillo(40, out arcoTiempo), 16, 16);
             var hecho = Piezas.Poner(capaTiempo.G, Piezas.Texto(15, FontWeights.SemiBold, Colors.White, 210), 68, 15);
