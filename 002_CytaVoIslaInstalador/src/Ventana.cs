@@ -411,7 +411,7 @@ namespace CytaVo.IslaInstalador {
             // The bar starts at width 0 and grows up to 380 px, centred at x = 190.
             barra = Poner(progreso, new Border {
                 Width = 0, Height = 6, CornerRadius = new CornerRadius(3),
-                Background = new LinearGradientBrush(Color.FromRgb(10, 132, 255), Color.FromRgb(90, 200, 250), 0),
+                Background = new LinearGradientBrush(Azul, Color.FromRgb(90, 200, 250), 0),
             }, (An - 380) / 2, y + 34);
         }
 
