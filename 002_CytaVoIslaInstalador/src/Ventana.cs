@@ -405,14 +405,14 @@ namespace CytaVo.IslaInstalador {
             pasoTexto = Poner(progreso, Texto("", 14, FontWeights.Medium, Color.FromRgb(229, 229, 234), An, TextAlignment.Center), 0, y);
 
             Poner(progreso, new Border {
-                Width = 380, Height = 6, CornerRadius = new CornerRadius(3),
+                Width = Cx, Height = 6, CornerRadius = new CornerRadius(3),
                 Background = new SolidColorBrush(Color.FromArgb(48, 255, 255, 255)),
-            }, (An - 380) / 2, y + 34);
-            // The bar starts at width 0 and grows up to 380 px, centred at x = 190.
+            }, (An - Cx) / 2, y + 34);
+            // The bar starts at width 0 and grows up to Cx, half the width (380 px), centred at x = 190.
             barra = Poner(progreso, new Border {
                 Width = 0, Height = 6, CornerRadius = new CornerRadius(3),
                 Background = new LinearGradientBrush(Azul, Color.FromRgb(90, 200, 250), 0),
-            }, (An - 380) / 2, y + 34);
+            }, (An - Cx) / 2, y + 34);
         }
 
         /// <summary>La última: la marca verde, lo que ha pasado y el botón para cerrar.</summary>
@@ -442,7 +442,7 @@ namespace CytaVo.IslaInstalador {
             Action<string, double> avance = (texto, f) => Dispatcher.BeginInvoke(new Action(() => {
                 pasoTexto.Text = texto;
                 barra.BeginAnimation(WidthProperty,
-                    new DoubleAnimation(380 * f, TimeSpan.FromMilliseconds(350)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
+                    new DoubleAnimation(Cx * f, TimeSpan.FromMilliseconds(350)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
             }));
 
             // El trabajo corre en otro hilo para no congelar la ventana.
